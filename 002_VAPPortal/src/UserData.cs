@@ -1,0 +1,72 @@
+using System;
+using System.Web;
+using System.Web.Security;
+using System.Collections;
+
+namespace VAP_Portal
+{
+    public class UserData
+    {
+        public String domain;
+        public String fullName;
+        public String encryptedPassword;
+        public String plainTextPassword;
+        public String roles;
+
+        public UserData()
+        {
+            domain = "";
+            fullName = "";
+            roles = "";
+            plainTextPassword = "";
+            encryptedPassword = "";
+        }
+
+        public UserData(HttpContext context)
+        {
+            ExtractUserData(context);
+
+            ArrayList domainCollection = (ArrayList)context.Application.Get("domain_in_LAN");
+            if (domainCollection == null || domainCollection.Count == 0)
+            {
+                domainCollection = VAP_Utilities.EnumerateDomains();
+                context.Application.Add("domain_in_LAN", domainCollection);
+            }
+        }
+
+        private void ExtractUserData(HttpContext context)
+        {
+            HttpCookie authCookie = context.Request.Cookies.Get(FormsAuthentication.FormsCookieName);
+            String encryptStr = authCookie.Value;
+            FormsAuthenticationTicket ticket = FormsAuthentication.Decrypt(encryptStr);
+
+            int ndx = ticket.UserData.IndexOf("|");
+            domain = ticket.UserData.Substring(0, ndx);
+
+            String data = ticket.UserData;
+            fullName = data.Substring(data.LastIndexOf('|') + 1);
+
+            if (String.IsNullOrEmpty((String)context.Session["FullName"]))
+            {
+                context.Session["FullName"] = fullName;
+                context.Session["MyDomain"] = domain;
+            }
+
+            data = data.Substring(0, data.LastIndexOf('|'));
+            encryptedPassword = data.Substring(data.LastIndexOf('|') + 1);
+
+            String key = domain + "*" + context.User.Identity.Name;
+            TripleDESImpl des = new TripleDESImpl(key, key);
+            try
+            {
+                plainTextPassword = des.Decrypt(encryptedPassword);
+            }
+            catch (Exception)
+            {
+                plainTextPassword = "";
+            }
+
+            roles = data.Substring(ndx + 1, data.LastIndexOf('|') - ndx - 1);
+        }
+    }
+}

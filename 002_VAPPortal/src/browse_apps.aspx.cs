@@ -1,0 +1,37 @@
+using System;
+using System.Collections;
+using System.Web;
+using System.Web.Security;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Web.UI.WebControls.WebParts;
+using System.Web.UI.HtmlControls;
+using Common.Logging;
+
+namespace VAP_Portal
+{
+    public class browse_apps : System.Web.UI.Page
+    {
+        public ArrayList myFolderList;
+        Common.Logging.ILog log =
+        Common.Logging.LogManager.GetCurrentClassLogger();
+
+        protected void Page_Load(object sender, EventArgs e)
+        {
+            ArrayList myAppList = (ArrayList)Context.Application.Get("appList");
+            SortedList myPermissionList = (SortedList)Context.Application.Get("appPermissions");
+            if (myAppList == null || myAppList.Count == 0 || myPermissionList == null || myPermissionList.Count == 0)
+            {
+                DBUtils c = new DBUtils();
+                myAppList = c.getAppList("", "Administrators|Domain Admins", Request.PhysicalApplicationPath);
+                myPermissionList = c.getAllPermissions();
+                Application.Add("appList", myAppList);
+                Context.Application.Add("appPermissions", myPermissionList);
+            }
+            UserData myUserData = new UserData(Context);
+
+            myFolderList = VAP_Utilities.GetAppListForUser(myAppList, myPermissionList, myUserData.roles + "|" + User.Identity.Name, myUserData.domain, "FOLDER", false);
+
+        }
+    }
+}
