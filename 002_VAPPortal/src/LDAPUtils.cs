@@ -752,4 +752,14 @@ namespace VAP_Portal
         #endregion
 
     }
+
+    public enum objectClass
+    {
+        user, group, computer, organizationalUnit
+    }
+
+    public enum returnType
+    {
+        DirectoryEntry, distinguishedName, ObjectGUID
+    }
 }

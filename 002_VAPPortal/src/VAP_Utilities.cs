@@ -10,8 +10,6 @@ using System.Security.Principal;
 using System.Drawing;
 using System.Diagnostics;
 using System.Management;
-using Microsoft.Office.Interop.Word;
-using Microsoft.Office.Interop.Excel;
 using System.IO;
 using System.Drawing.Printing;
 using System.DirectoryServices;
@@ -886,5 +884,16 @@ namespace VAP_Portal
         /// this field.
         /// </summary>
         private static ILog log = LogManager.GetCurrentClassLogger();
+    }
+
+    /// <summary>
+    /// The userAccountControl (UserFlags for local accounts) bits the account checks read.
+    /// </summary>
+    [Flags]
+    public enum FlagEnum
+    {
+        ADS_UF_ACCOUNTDISABLE = 0x0002,
+        ADS_UF_LOCKOUT = 0x0010,
+        ADS_UF_PASSWORD_EXPIRED = 0x800000
     }
 }

@@ -1,0 +1,1 @@
+<%@ Application Inherits="VAP_Portal.Global" Language="C#" %>

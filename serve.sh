@@ -1,0 +1,21 @@
+#!/usr/bin/env bash
+# Serves the portal on http://127.0.0.1:PORT/ (default 8080): nginx in front of Debian's
+# fastcgi-mono-server4, which runs the site in SITE (default 002_VAPPortal/src). Stops both on exit.
+# Usage: serve.sh [PORT [SITE]]
+set -eu
+port=${1:-8080}
+fcgi=$((port + 1000))
+top=$(cd "$(dirname "$0")" && pwd)
+site=${2:-$top/002_VAPPortal/src}
+run=$(mktemp -d)
+sed -e "s#@RUN@#$run#g" -e "s#@SITE@#$site#g" -e "s#@PORT@#$port#g" -e "s#@FCGI@#$fcgi#g" \
+    "$top/nginx.conf.in" > "$run/nginx.conf"
+export MONO_IOMAP=all
+fastcgi-mono-server4 /applications=/:"$site" /socket=tcp:127.0.0.1:$fcgi /printlog=false > "$run/mono.log" 2>&1 &
+mono_pid=$!
+nginx -c "$run/nginx.conf" &
+nginx_pid=$!
+trap 'kill $mono_pid $nginx_pid 2>/dev/null; wait; rm -rf "$run"' EXIT
+trap 'exit 0' INT TERM
+echo "Serving http://127.0.0.1:$port/"
+wait $nginx_pid
