@@ -5,6 +5,7 @@ SITE := 002_VAPPortal/src
 
 build:
 	dotnet build $(SITE)/VAP_Portal.csproj
+	gcc -shared -fPIC -O2 -Wall -o $(SITE)/bin/libadvapi32.so stubs/native/advapi32.c
 	dotnet build 001_InstallerCustomActions/src/InstallerCustomActions.csproj
 
 test: build
@@ -13,4 +14,5 @@ test: build
 run: build
 	mkdir -p $(SITE)/App_Data
 	test -f $(SITE)/App_Data/sessions.txt || sed "s/@HOST@/$$(hostname)/" stubs/Cassia/sessions.txt > $(SITE)/App_Data/sessions.txt
+	test -f $(SITE)/App_Data/directory.txt || cp stubs/DirectoryServices/directory.txt $(SITE)/App_Data/directory.txt
 	./serve.sh 8080

@@ -11,6 +11,8 @@ run=$(mktemp -d)
 sed -e "s#@RUN@#$run#g" -e "s#@SITE@#$site#g" -e "s#@PORT@#$port#g" -e "s#@FCGI@#$fcgi#g" \
     "$top/nginx.conf.in" > "$run/nginx.conf"
 export MONO_IOMAP=all
+# The native stand-ins in bin, for the dllmaps of bin/VAP_Portal.dll.config (ASP.NET runs a shadow copy of the assembly).
+export LD_LIBRARY_PATH=$site/bin
 fastcgi-mono-server4 /applications=/:"$site" /socket=tcp:127.0.0.1:$fcgi /printlog=false > "$run/mono.log" 2>&1 &
 mono_pid=$!
 nginx -c "$run/nginx.conf" &

@@ -25,6 +25,7 @@ namespace PortalTests
             Site = Path.Combine(Path.GetTempPath(), "vap-site-" + Guid.NewGuid().ToString("N"));
             Copy(Path.Combine(Top, "002_VAPPortal", "src"), Site);
             Directory.CreateDirectory(Path.Combine(Site, "App_Data"));
+            File.Copy(Path.Combine(Top, "tests", "data", "directory.txt"), Data("directory.txt"), true);
             server = Process.Start(new ProcessStartInfo("bash", $"\"{Top}/serve.sh\" {Port} \"{Site}\"")
                 { RedirectStandardOutput = true, RedirectStandardError = true });
             using HttpClient client = new HttpClient();
@@ -86,6 +87,9 @@ namespace PortalTests
         public HttpResponseMessage Send(HttpRequestMessage request) => client.SendAsync(request).Result;
 
         public static string Text(HttpResponseMessage response) => response.Content.ReadAsStringAsync().Result;
+
+        public HttpResponseMessage SignIn(string domain, string user, string password) =>
+            Post("Logon.aspx", "txtDomain", domain, "txtUsername", user, "txtPassword", password);
 
         /// <summary>Signs in through the demo page, which gives the groups Domain Admins and Administrators.</summary>
         public Browser DemoSignIn(string user)
