@@ -7,12 +7,16 @@ build:
 	dotnet build $(SITE)/VAP_Portal.csproj
 	gcc -shared -fPIC -O2 -Wall -o $(SITE)/bin/libadvapi32.so stubs/native/advapi32.c
 	dotnet build 001_InstallerCustomActions/src/InstallerCustomActions.csproj
+	mkdir -p $(SITE)/App_Data stubs/RemoteAppManager/bin
+	test -f $(SITE)/App_Data/vaportal.mdb || sqlite3 $(SITE)/App_Data/vaportal.mdb < 002_VAPPortal/vaportal.sql
+	mcs -out:stubs/RemoteAppManager/bin/RemoteAppManager.exe stubs/RemoteAppManager/RemoteAppManager.cs
 
 test: build
 	dotnet test tests/PortalTests.csproj
 
 run: build
-	mkdir -p $(SITE)/App_Data
 	test -f $(SITE)/App_Data/sessions.txt || sed "s/@HOST@/$$(hostname)/" stubs/Cassia/sessions.txt > $(SITE)/App_Data/sessions.txt
 	test -f $(SITE)/App_Data/directory.txt || cp stubs/DirectoryServices/directory.txt $(SITE)/App_Data/directory.txt
+	mono stubs/RemoteAppManager/bin/RemoteAppManager.exe 127.0.0.1 3389 "" \
+	    'Notepad=C:\Windows\System32\notepad.exe' 'Calculator=C:\Windows\System32\calc.exe' 'Paint=C:\Windows\System32\mspaint.exe'
 	./serve.sh 8080

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading;
@@ -26,6 +27,8 @@ namespace PortalTests
             Copy(Path.Combine(Top, "002_VAPPortal", "src"), Site);
             Directory.CreateDirectory(Path.Combine(Site, "App_Data"));
             File.Copy(Path.Combine(Top, "tests", "data", "directory.txt"), Data("directory.txt"), true);
+            File.Delete(Data("vaportal.mdb"));
+            Run("sh", "-c \"sqlite3 '" + Data("vaportal.mdb") + "' < '" + Path.Combine(Top, "002_VAPPortal", "vaportal.sql") + "'\"");
             server = Process.Start(new ProcessStartInfo("bash", $"\"{Top}/serve.sh\" {Port} \"{Site}\"")
                 { RedirectStandardOutput = true, RedirectStandardError = true });
             using HttpClient client = new HttpClient();
@@ -40,6 +43,23 @@ namespace PortalTests
             }
             throw new Exception("The portal did not start.");
         }
+
+        /// <summary>Runs a program to its end and returns what it printed.</summary>
+        public static string Run(string program, string arguments)
+        {
+            using Process process = Process.Start(new ProcessStartInfo(program, arguments) { RedirectStandardOutput = true });
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            Assert.Equal(0, process.ExitCode);
+            return output;
+        }
+
+        /// <summary>
+        /// Publishes RemoteApp programs into the registry, as RemoteApp Manager does, always with the
+        /// same RDP settings: the portal's process keeps the registry values it has read.
+        /// </summary>
+        public static void Publish(params string[] programs) =>
+            Run("mono", $"\"{Top}/stubs/RemoteAppManager/bin/RemoteAppManager.exe\" 127.0.0.1 3391 \"\" " + string.Join(" ", programs.Select(p => "\"" + p + "\"")));
 
         public static string Url(string page) => $"http://127.0.0.1:{Port}/{page}";
 

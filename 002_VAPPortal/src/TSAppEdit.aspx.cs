@@ -23,6 +23,7 @@ namespace VAP_Portal
         public bool isReadOnly;
         public int host_id;
         public short isSave;
+        public string permissions;
 
 		protected void Page_Load(object sender, System.EventArgs e)
 		{
@@ -55,6 +56,11 @@ namespace VAP_Portal
 
                     addToUsageLogs();
 
+                    DBUtils dbPermissions = new DBUtils();
+                    permissions = Request.Form["Permissions"] ?? "";
+                    dbPermissions.savePermissions(appData.Prog_id.ToString(), permissions, dbPermissions.getPermissions(appData.Prog_id.ToString()));
+                    this.Context.Application.Set("appPermissions", dbPermissions.getAllPermissions());
+
                     bool exist = false;
                     for (int i = 0; i < appList.Count; i++)
                     {
@@ -86,6 +92,7 @@ namespace VAP_Portal
                         appData = data;
                     }
                 }
+                permissions = new DBUtils().getPermissions(appData.Prog_id.ToString());
             }
 		}
 

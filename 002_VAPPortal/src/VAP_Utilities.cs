@@ -58,7 +58,7 @@ namespace VAP_Portal
         {
             StringBuilder sbDBConn;
 
-            TripleDESImpl tdes = new TripleDESImpl("YOUR_KEY","YOUR_SALT");
+            TripleDESImpl tdes = new TripleDESImpl("YOUR_DATABASE_KEY","YOUR_SALT");
             sbDBConn = new StringBuilder("Provider=")
                         .Append(System.Configuration.ConfigurationManager.AppSettings["myDBProvider"])
                         .Append(";Data Source=")

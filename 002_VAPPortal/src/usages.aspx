@@ -1,0 +1,16 @@
+<%@ Page Language="C#" AutoEventWireup="true" Inherits="VAP_Portal.usages" %>
+<html>
+<head><title>Usage logs</title></head>
+<body>
+<p><%= Server.HtmlEncode(strMesg) %></p>
+<table>
+<tr><th>Start time</th><th>User</th><th>Program</th><th>Remarks</th><th>Address</th></tr>
+<% while (dbReader != null && dbReader.Read()) { %>
+<tr><td><%= Server.HtmlEncode(Convert.ToString(dbReader["StartTime"])) %></td><td><%= Server.HtmlEncode(Convert.ToString(dbReader["Username"])) %></td>
+<td><%= Server.HtmlEncode(Convert.ToString(dbReader["Prog_name"])) %></td><td><%= Server.HtmlEncode(Convert.ToString(dbReader["Remarks"])) %></td>
+<td><%= Server.HtmlEncode(Convert.ToString(dbReader["IPAddr"])) %></td></tr>
+<% } %>
+</table>
+<form method="post"><p><input type="submit" name="txtToDo" value="Clear" /></p></form>
+</body>
+</html>
