@@ -6,15 +6,18 @@ SITE := 002_VAPPortal/src
 build:
 	dotnet build $(SITE)/VAP_Portal.csproj
 	gcc -shared -fPIC -O2 -Wall -o $(SITE)/bin/libadvapi32.so stubs/native/advapi32.c
+	gcc -shared -fPIC -O2 -Wall -o $(SITE)/bin/libIconsExtractor.so stubs/native/IconsExtractor.c
 	dotnet build 001_InstallerCustomActions/src/InstallerCustomActions.csproj
 	mkdir -p $(SITE)/App_Data stubs/RemoteAppManager/bin
 	test -f $(SITE)/App_Data/vaportal.mdb || sqlite3 $(SITE)/App_Data/vaportal.mdb < 002_VAPPortal/vaportal.sql
 	mcs -out:stubs/RemoteAppManager/bin/RemoteAppManager.exe stubs/RemoteAppManager/RemoteAppManager.cs
 
 test: build
+	./mariadb.sh
 	dotnet test tests/PortalTests.csproj
 
 run: build
+	./mariadb.sh
 	test -f $(SITE)/App_Data/sessions.txt || sed "s/@HOST@/$$(hostname)/" stubs/Cassia/sessions.txt > $(SITE)/App_Data/sessions.txt
 	test -f $(SITE)/App_Data/directory.txt || cp stubs/DirectoryServices/directory.txt $(SITE)/App_Data/directory.txt
 	mono stubs/RemoteAppManager/bin/RemoteAppManager.exe 127.0.0.1 3389 "" \

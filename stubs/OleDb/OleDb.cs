@@ -1,8 +1,9 @@
 // Stand-in for the OleDb provider (System.Data.OleDb), whose classes throw "OleDb is not
 // implemented" under Mono, with the members the portal calls. It is compiled into the portal, so
 // that these classes take the place of Mono's. Provider=Microsoft.Jet.OLEDB.4.0 opens the Data
-// Source as a SQLite file (Mono.Data.Sqlite). As in OleDb, parameters bind by position, whether the
-// SQL marks them '?' or '@name'.
+// Source as a SQLite file (Mono.Data.Sqlite); other providers (SQLOLEDB) reach a MariaDB / MySQL
+// server through MySqlConnector, with the keys only OleDb knows left out. As in OleDb, parameters
+// bind by position, whether the SQL marks them '?' or '@name', and so do a stored procedure's.
 using System.Collections;
 using System.Collections.Generic;
 using System.Data.Common;
@@ -37,13 +38,19 @@ namespace System.Data.OleDb
         {
             DbConnectionStringBuilder keys = new DbConnectionStringBuilder { ConnectionString = ConnectionString };
             string provider = keys.ContainsKey("Provider") ? Convert.ToString(keys["Provider"]) : "";
-            if (!provider.StartsWith("Microsoft.Jet.OLEDB", StringComparison.OrdinalIgnoreCase))
-                throw new InvalidOperationException("The '" + provider + "' provider is not registered on the local machine.");
-            string file = DataSource.Replace('\\', '/');
-            file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file);
-            if (!File.Exists(file))
-                throw new InvalidOperationException("Could not find file '" + file + "'.");
-            Inner = new Mono.Data.Sqlite.SqliteConnection("Data Source=" + file + ";Version=3;");
+            if (provider.StartsWith("Microsoft.Jet.OLEDB", StringComparison.OrdinalIgnoreCase))
+            {
+                string file = DataSource.Replace('\\', '/');
+                file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file);
+                if (!File.Exists(file))
+                    throw new InvalidOperationException("Could not find file '" + file + "'.");
+                Inner = new Mono.Data.Sqlite.SqliteConnection("Data Source=" + file + ";Version=3;");
+            }
+            else
+            {
+                keys.Remove("Provider");
+                Inner = new MySqlConnector.MySqlConnection(keys.ConnectionString);
+            }
             Inner.Open();
         }
 
@@ -89,6 +96,25 @@ namespace System.Data.OleDb
         {
             DbCommand command = Connection.Inner.CreateCommand();
             command.CommandTimeout = CommandTimeout;
+            if (CommandType == CommandType.StoredProcedure)
+            {
+                // The procedure's own parameter names, in their order, take the values in turn.
+                DbCommand names = Connection.Inner.CreateCommand();
+                names.CommandText = "SELECT PARAMETER_NAME FROM information_schema.PARAMETERS WHERE SPECIFIC_SCHEMA=DATABASE() " +
+                    "AND SPECIFIC_NAME=@name AND ORDINAL_POSITION>0 ORDER BY ORDINAL_POSITION";
+                DbParameter name = names.CreateParameter();
+                name.ParameterName = "@name";
+                name.Value = CommandText;
+                names.Parameters.Add(name);
+                List<string> procedureParameters = new List<string>();
+                using (DbDataReader reader = names.ExecuteReader())
+                    while (reader.Read()) procedureParameters.Add(reader.GetString(0));
+                command.CommandType = CommandType.StoredProcedure;
+                command.CommandText = CommandText;
+                for (int i = 0; i < parameters.Count && i < procedureParameters.Count; i++)
+                    Bind(command, procedureParameters[i], parameters[i]);
+                return command;
+            }
             StringBuilder sql = new StringBuilder();
             string text = CommandText;
             int n = 0;
@@ -112,10 +138,7 @@ namespace System.Data.OleDb
                         while (i + 1 < text.Length && (char.IsLetterOrDigit(text[i + 1]) || text[i + 1] == '_')) i++;
                     if (n >= parameters.Count)
                         throw new InvalidOperationException("No value given for one or more required parameters.");
-                    DbParameter parameter = command.CreateParameter();
-                    parameter.ParameterName = "@p" + n;
-                    parameter.Value = parameters[n].Value ?? DBNull.Value;
-                    command.Parameters.Add(parameter);
+                    Bind(command, "@p" + n, parameters[n]);
                     sql.Append("@p").Append(n++);
                 }
                 else
@@ -125,6 +148,16 @@ namespace System.Data.OleDb
             return command;
         }
 
+        private static void Bind(DbCommand command, string name, OleDbParameter parameter)
+        {
+            DbParameter inner = command.CreateParameter();
+            inner.ParameterName = name;
+            inner.Direction = parameter.Direction;
+            inner.Value = parameter.Value is char ? parameter.Value.ToString() : parameter.Value ?? DBNull.Value;
+            command.Parameters.Add(inner);
+            parameter.Inner = inner;
+        }
+
         public OleDbDataReader ExecuteReader()
         {
             return new OleDbDataReader(Prepare().ExecuteReader());
@@ -132,7 +165,11 @@ namespace System.Data.OleDb
 
         public int ExecuteNonQuery()
         {
-            return Prepare().ExecuteNonQuery();
+            int rows = Prepare().ExecuteNonQuery();
+            foreach (OleDbParameter parameter in parameters)
+                if (parameter.Direction != ParameterDirection.Input && parameter.Inner != null)
+                    parameter.Value = parameter.Inner.Value;
+            return rows;
         }
 
         public object ExecuteScalar()
@@ -157,6 +194,7 @@ namespace System.Data.OleDb
         public object Value { get; set; }
         public ParameterDirection Direction { get; set; }
         public OleDbType OleDbType { get; set; }
+        internal DbParameter Inner;
     }
 
     public class OleDbParameterCollection : IEnumerable

@@ -124,6 +124,7 @@ namespace VAP_Portal.bulletins
 
                 myCommand = new OleDbCommand("UPDATE bulletins SET Reply_num=Reply_num+1" + " Where TopicID=?", conn);
                 myCommand.Parameters.AddWithValue("@topicID", Request.Form["topicID"]);
+                myCommand.ExecuteNonQuery();
                 myCommand.Dispose();
 
                 strMesg = "Your reply has been saved.";    
