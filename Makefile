@@ -8,7 +8,7 @@ build:
 	gcc -shared -fPIC -O2 -Wall -o $(SITE)/bin/libadvapi32.so stubs/native/advapi32.c
 	gcc -shared -fPIC -O2 -Wall -o $(SITE)/bin/libIconsExtractor.so stubs/native/IconsExtractor.c
 	dotnet build 001_InstallerCustomActions/src/InstallerCustomActions.csproj
-	mkdir -p $(SITE)/App_Data stubs/RemoteAppManager/bin
+	mkdir -p $(SITE)/App_Data $(SITE)/tmp stubs/RemoteAppManager/bin
 	test -f $(SITE)/App_Data/vaportal.mdb || sqlite3 $(SITE)/App_Data/vaportal.mdb < 002_VAPPortal/vaportal.sql
 	mcs -out:stubs/RemoteAppManager/bin/RemoteAppManager.exe stubs/RemoteAppManager/RemoteAppManager.cs
 

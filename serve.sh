@@ -8,6 +8,7 @@ fcgi=$((port + 1000))
 top=$(cd "$(dirname "$0")" && pwd)
 site=${2:-$top/002_VAPPortal/src}
 run=$(mktemp -d)
+chmod 755 "$run"
 sed -e "s#@RUN@#$run#g" -e "s#@SITE@#$site#g" -e "s#@PORT@#$port#g" -e "s#@FCGI@#$fcgi#g" \
     "$top/nginx.conf.in" > "$run/nginx.conf"
 export MONO_IOMAP=all

@@ -27,6 +27,7 @@ namespace PortalTests
             Copy(Path.Combine(Top, "002_VAPPortal", "src"), Site);
             Directory.CreateDirectory(Path.Combine(Site, "App_Data"));
             File.Copy(Path.Combine(Top, "tests", "data", "directory.txt"), Data("directory.txt"), true);
+            Directory.CreateDirectory(Path.Combine(Site, "tmp"));
             File.Delete(Data("vaportal.mdb"));
             Run("sh", "-c \"sqlite3 '" + Data("vaportal.mdb") + "' < '" + Path.Combine(Top, "002_VAPPortal", "vaportal.sql") + "'\"");
             server = Process.Start(new ProcessStartInfo("bash", $"\"{Top}/serve.sh\" {Port} \"{Site}\"")

@@ -39,7 +39,7 @@ namespace VAP_Portal
 
                     foreach (HttpUploadFileInfo fInfo in uploadFiles)
                     {
-                        srcFile = fInfo.Name;
+                        srcFile = Path.GetFileName(fInfo.Name);
                     }
 
                     txtMesg = "Your file has already been uploaded to the server. The download URL is <br>";

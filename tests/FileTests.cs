@@ -1,0 +1,133 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace PortalTests
+{
+    [Collection("portal")]
+    public class FileTests
+    {
+        private static readonly string Data = Path.Combine(Portal.Top, "tests", "data");
+        private readonly Portal portal;
+
+        public FileTests(Portal portal)
+        {
+            this.portal = portal;
+        }
+
+        private Browser User()
+        {
+            Browser browser = portal.NewBrowser();
+            Assert.Equal(HttpStatusCode.Found, browser.SignIn("TEST", "annaho", "AnnPw1").StatusCode);
+            return browser;
+        }
+
+        private static string Upload(Browser browser, string page, string file, params string[] fields)
+        {
+            MultipartFormDataContent form = new MultipartFormDataContent();
+            form.Add(new ByteArrayContent(File.ReadAllBytes(file)), "file", Path.GetFileName(file));
+            for (int i = 0; i < fields.Length; i += 2) form.Add(new StringContent(fields[i + 1]), fields[i]);
+            return Browser.Text(browser.Send(new HttpRequestMessage(HttpMethod.Post, Portal.Url(page)) { Content = form }));
+        }
+
+        // A program whose icons are the given Win32 icon (-win32icon) or resource file (-win32res).
+        private static string Program(string option, string resource)
+        {
+            string dir = Directory.CreateTempSubdirectory("vap-pe").FullName;
+            File.WriteAllText(Path.Combine(dir, "hello.cs"), "class Hello { static void Main() { } }");
+            string exe = Path.Combine(dir, Path.GetFileNameWithoutExtension(resource) + ".exe");
+            Portal.Run("mcs", $"-{option}:\"{Path.Combine(Data, resource)}\" -out:\"{exe}\" \"{Path.Combine(dir, "hello.cs")}\"");
+            return exe;
+        }
+
+        [Fact]
+        public void UploadedFilesAreServedFromTheirUrls()
+        {
+            Browser browser = User();
+            Assert.Contains("at most 20 MB", Browser.Text(browser.Get("fileUpload.aspx")));
+            string dir = Directory.CreateTempSubdirectory("vap-up").FullName;
+            foreach (string name in new[] { "notes.txt", "minutes.pdf" })
+            {
+                File.WriteAllText(Path.Combine(dir, name), "content of " + name);
+                string page = Upload(browser, "fileUpload.aspx", Path.Combine(dir, name), "filePath", name, "btnUpload", "upload");
+                string url = Regex.Match(page, "The download URL is <br>(\\S+)</p>").Groups[1].Value;
+                Assert.EndsWith("/tmp/" + name, url);
+                Assert.Equal("content of " + name, Browser.Text(browser.Send(new HttpRequestMessage(HttpMethod.Get, url))));
+            }
+        }
+
+        [Fact]
+        public void IconsAreExtractedFromIconFilesAndProgramsAndOldUploadsAreCleared()
+        {
+            Browser browser = User();
+            string page = Upload(browser, "iconProcessor.aspx", Path.Combine(Data, "multi.ico"), "filePath", "", "iconSize", "32", "iconNum", "", "iconIndex", "0", "myAction", "NewFile");
+            Assert.Contains("Icons was created successfully.", page);
+            Assert.Contains("3 icons, from 0", page);
+            Assert.Contains("/icons/icon_2.ico", page);
+            Assert.Equal(new byte[] { 0, 0, 1, 0 }, File.ReadAllBytes(Path.Combine(portal.Site, "icons", "icon_2.ico")).Take(4));
+
+            page = Upload(browser, "iconProcessor.aspx", Program("win32icon", "multi.ico"), "filePath", "", "iconSize", "48", "iconNum", "", "iconIndex", "0", "myAction", "NewFile");
+            Assert.Contains("1 icons, from 0", page);
+            Assert.Equal(48, File.ReadAllBytes(Path.Combine(portal.Site, "icons", "icon_0.ico"))[6]);
+
+            string text = Path.Combine(Directory.CreateTempSubdirectory("vap-txt").FullName, "readme.txt");
+            File.WriteAllText(text, "no icons here");
+            Assert.Contains("No Icon was created.", Upload(browser, "iconProcessor.aspx", text, "filePath", "", "iconSize", "32", "iconNum", "", "iconIndex", "0", "myAction", "NewFile"));
+
+            string old = Path.Combine(portal.Site, "tmp", "readme.txt"), recent = Path.Combine(portal.Site, "tmp", "multi.ico");
+            File.SetLastWriteTime(old, DateTime.Now.AddMinutes(-30));
+            browser.Get("iconProcessor.aspx");
+            Assert.False(File.Exists(old));
+            Assert.True(File.Exists(recent));
+        }
+
+        [Fact]
+        public void IconBrowserWalksFoldersAndPagesThroughAProgramsIcons()
+        {
+            Browser browser = User();
+            string many = Program("win32res", "icons.res"), folder = Path.GetDirectoryName(many);
+            string page = Browser.Text(browser.Post("browseIcons.aspx", "file_path", Path.GetDirectoryName(folder), "myAction", "SearchFolder", "dir_list", Path.GetFileName(folder)));
+            Assert.Contains(">icons.exe</option>", page);
+
+            page = Browser.Text(browser.Post("browseIcons.aspx", "file_path", folder, "myAction", "NewFile", "file_list", many));
+            Assert.Contains("25 icons, from 0", page);
+            Assert.Contains("/icons/icon_19.ico", page);
+            page = Browser.Text(browser.Post("browseIcons.aspx", "file_path", many, "myAction", "Next", "iconNum", "25", "iconIndex", "0"));
+            Assert.Contains("25 icons, from 20", page);
+            Assert.Contains("/icons/icon_4.ico", page);
+            Assert.DoesNotContain("/icons/icon_5.ico", page);
+            Assert.Contains("25 icons, from 0", Browser.Text(browser.Post("browseIcons.aspx", "file_path", many, "myAction", "Previous", "iconNum", "25", "iconIndex", "20")));
+        }
+
+        [Fact]
+        public void FileBrowserListsFoldersAndFiles()
+        {
+            Browser browser = User();
+            Assert.Contains("value=\"" + Data + "\"", Browser.Text(browser.Get("browseFiles.aspx?current_path=" + Data)));
+            HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, Portal.Url("GetFilesAndFolders.aspx/GetFiles"));
+            request.Content = new StringContent("{\"currentFolder\":\"" + Path.Combine(Portal.Top, "tests") + "\"}", Encoding.UTF8, "application/json");
+            string entries = Browser.Text(browser.Send(request));
+            Assert.Contains(Data + "|1", entries);
+            Assert.Contains(Path.Combine(Portal.Top, "tests", "FileTests.cs") + "|0", entries);
+        }
+
+        [Fact]
+        public void PdfIsDownloadedOnlyFromTmp()
+        {
+            Browser browser = User();
+            File.WriteAllText(Path.Combine(portal.Site, "tmp", "report.pdf"), "%PDF-1.4 report");
+            HttpResponseMessage response = browser.Post("PdfDownload.aspx", "PdfFile", "report.pdf");
+            Assert.Equal("application/pdf", response.Content.Headers.ContentType.MediaType);
+            Assert.Equal("%PDF-1.4 report", Browser.Text(response));
+
+            File.WriteAllText(Path.Combine(portal.Site, "secret.pdf"), "%PDF-1.4 secret");
+            Assert.DoesNotContain("secret", Browser.Text(browser.Post("PdfDownload.aspx", "PdfFile", "../secret.pdf")));
+            Assert.DoesNotContain("secret", Browser.Text(browser.Post("PdfDownload.aspx", "PdfFile", @"..\secret.pdf")));
+        }
+    }
+}
