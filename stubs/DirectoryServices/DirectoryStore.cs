@@ -2,7 +2,7 @@
 // computer's accounts and the IIS metabase), used where Mono's assembly cannot reach one.
 // Everything lives in one plain text file named by the appSetting "DirectoryFile" (relative to the
 // application's folder); its absolute path is also put into the environment as DIRECTORY_FILE for
-// the native logon stand-in. The file is read when first used (again when it changes on disk) and
+// the native logon stand-in and the programs the application starts, which use it without a setting. The file is read when first used (again when it changes on disk) and
 // written back on every change. Entries are separated by blank lines; '#' starts a comment line:
 //   dn: CN=Alice Smith,CN=Users,DC=corp,DC=example     (domain objects: their distinguished name)
 //   dn: WinNT:alice,user                               (this computer's users and groups)
@@ -62,7 +62,8 @@ namespace System.DirectoryServices
         {
             get
             {
-                string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["DirectoryFile"] ?? "directory.txt");
+                string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["DirectoryFile"] ??
+                    Environment.GetEnvironmentVariable("DIRECTORY_FILE") ?? "directory.txt");
                 Environment.SetEnvironmentVariable("DIRECTORY_FILE", Path.GetFullPath(file));
                 return file;
             }
