@@ -18,13 +18,6 @@ namespace PortalTests
             this.portal = portal;
         }
 
-        private Browser Admin()
-        {
-            Browser browser = portal.NewBrowser();
-            Assert.Equal(HttpStatusCode.Found, browser.SignIn("TEST", "root", "RootPw1").StatusCode);
-            return browser;
-        }
-
         private static string Rows(string page) => string.Join("|", Regex.Matches(page, "<td>([^<]*)</td>").Select(m => m.Groups[1].Value));
 
         // Saves an application through the edit page and returns its Prog_id.
@@ -41,7 +34,7 @@ namespace PortalTests
         public void RegistryApplicationsAreImportedListedAndDeleted()
         {
             Portal.Publish(@"Alpha=C:\Apps\alpha.exe", @"Beta=C:\Apps\beta.exe");
-            Browser admin = Admin();
+            Browser admin = portal.SignedIn("TEST", "root", "RootPw1");
             string list = Rows(Browser.Text(admin.Get("ReadTSWebApps.aspx")));
             Assert.Contains(@"alpha|Alpha|C:\Apps\alpha.exe", list);
             Assert.Matches(@"beta\|Beta\|C:\\Apps\\beta.exe\|[^|]*\|[^|]*\|yes\|localhost\|3391\|", list);
@@ -57,7 +50,7 @@ namespace PortalTests
         public void ApplicationIsViewedEditedAndAddedWithItsPermissions()
         {
             Portal.Publish(@"Gamma=C:\Apps\gamma.exe");
-            Browser admin = Admin();
+            Browser admin = portal.SignedIn("TEST", "root", "RootPw1");
             string id = Regex.Match(Browser.Text(admin.Get("ReadTSWebApps.aspx")), "<td>(\\d+)</td><td>gamma</td>").Groups[1].Value;
             Assert.Contains("value=\"C:\\Apps\\gamma.exe\" disabled", Browser.Text(admin.Post("TSAppEdit.aspx", "to_do", "View", "prog_id", id)));
 
@@ -83,7 +76,7 @@ namespace PortalTests
         [Fact]
         public void UsersInDifferentGroupsSeeDifferentFolders()
         {
-            Browser admin = Admin();
+            Browser admin = portal.SignedIn("TEST", "root", "RootPw1");
             Save(admin, "0", "BuyersFolder", "", "FOLDER", @"TEST\Buyers");
             Save(admin, "0", "ClerkFolder", "", "FOLDER", @"TEST\Clerks");
             Browser ann = portal.NewBrowser();
@@ -102,7 +95,7 @@ namespace PortalTests
         [Fact]
         public void LaunchesAreLoggedListedAndCleared()
         {
-            Browser admin = Admin();
+            Browser admin = portal.SignedIn("TEST", "root", "RootPw1");
             admin.Post("saveUsageLogs.aspx", "domain", "TEST", "username", "annaho", "prog_name", "alpha");
             admin.Post("saveUsageLogs.aspx", "domain", "TEST", "username", "cidyu1", "prog_name", "beta");
             string list = Rows(Browser.Text(admin.Get("usages.aspx")));
@@ -115,7 +108,7 @@ namespace PortalTests
         [Fact]
         public void SettingsAreSavedAndAnInvalidLicenceGetsTheTrial()
         {
-            Browser admin = Admin();
+            Browser admin = portal.SignedIn("TEST", "root", "RootPw1");
             admin.Get("settings.aspx");
             string page = Browser.Text(admin.Post("settings.aspx", "txtUsername", @"TEST\svc", "txtPassword", "SvcPw1", "txtDomainList", "TEST,OTHER", "txtDataDateStr", "||",
                 "txtProductCode", "", "txtLicenseTo", ""));

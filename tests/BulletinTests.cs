@@ -28,13 +28,6 @@ namespace PortalTests
             return all;
         }
 
-        private Browser Admin()
-        {
-            Browser browser = portal.NewBrowser();
-            Assert.Equal(HttpStatusCode.Found, browser.SignIn("TEST", "root", "RootPw1").StatusCode);
-            return browser;
-        }
-
         // The server restarts after web.config changes: wait until the setup page shows the value.
         private string SetupPageOnce(Browser browser, string expected)
         {
@@ -49,13 +42,13 @@ namespace PortalTests
 
         private Browser Bulletins()
         {
-            Browser admin = Admin();
+            Browser admin = portal.SignedIn("TEST", "root", "RootPw1");
             if (!File.ReadAllText(Path.Combine(portal.Site, "web.config")).Contains("Database=vaportal;User ID=vapadmin"))
             {
                 admin.Post("bulletins/SetupDatabase.aspx", With(MySql, "actionverb", "test"));
                 admin.Post("bulletins/SetupDatabase.aspx", With(MySql, "actionverb", "save"));
                 Assert.Contains("value=\"vapadmin\"", SetupPageOnce(admin, "value=\"vapadmin\""));
-                admin = Admin();
+                admin = portal.SignedIn("TEST", "root", "RootPw1");
             }
             return admin;
         }
@@ -77,7 +70,7 @@ namespace PortalTests
             string config = Path.Combine(portal.Site, "web.config");
             File.WriteAllText(config, Regex.Replace(File.ReadAllText(config), "name=\"myBulletins\" connectionString=\"[^\"]*\"",
                 "name=\"myBulletins\" connectionString=\"Provider=SQLOLEDB;Server=db1\\SQLEXPRESS;Port=1500;Database=vap;UID=sa;PWD=pw1\""));
-            Browser admin = Admin();
+            Browser admin = portal.SignedIn("TEST", "root", "RootPw1");
             string page = SetupPageOnce(admin, "value=\"db1\"");
             Assert.Contains("<option value=\"mssql\" selected=\"selected\">", page);
             Assert.Contains("name=\"dbInstance\" value=\"SQLEXPRESS\"", page);
@@ -85,7 +78,7 @@ namespace PortalTests
             Assert.Contains("name=\"dbName\" value=\"vap\"", page);
             Assert.Contains("name=\"dbPasswd\" value=\"pw1\"", page);
 
-            admin = Admin();
+            admin = portal.SignedIn("TEST", "root", "RootPw1");
             Assert.Contains("Access denied for user 'vapadmin'", Browser.Text(admin.Post("bulletins/SetupDatabase.aspx",
                 "dbType", "mysql", "dbServer", "127.0.0.1", "dbInstance", "", "dbPort", "3306", "dbUser", "vapadmin", "dbPasswd", "wrong", "dbName", "vaportal", "actionverb", "test")));
             page = Browser.Text(admin.Post("bulletins/SetupDatabase.aspx", With(MySql, "actionverb", "test")));

@@ -18,25 +18,18 @@ namespace PortalTests
             this.portal = portal;
         }
 
-        private Browser SignedIn(string domain, string user, string password)
-        {
-            Browser browser = portal.NewBrowser();
-            Assert.Equal(HttpStatusCode.Found, browser.SignIn(domain, user, password).StatusCode);
-            return browser;
-        }
-
         private static string Cells(string page) => string.Join("|", Regex.Matches(page, "<td>([^<]*)</td>").Select(m => m.Groups[1].Value));
 
         [Fact]
         public void DomainAndLocalUsersSignInWithTheirGroupsAsRoles()
         {
-            string home = Browser.Text(SignedIn("TEST", "root", "RootPw1").Get("Default.aspx"));
+            string home = Browser.Text(portal.SignedIn("TEST", "root", "RootPw1").Get("Default.aspx"));
             Assert.Matches(@"UserData: TEST\|Domain Admins\|[^|]+\|Root Admin<", home);
-            Assert.Equal(HttpStatusCode.OK, SignedIn("TEST", "root", "RootPw1").Get("admin/userDetails.aspx?txtDomain=TEST&sAMAccountName=annaho").StatusCode);
+            Assert.Equal(HttpStatusCode.OK, portal.SignedIn("TEST", "root", "RootPw1").Get("admin/userDetails.aspx?txtDomain=TEST&sAMAccountName=annaho").StatusCode);
 
-            home = Browser.Text(SignedIn(Host, "kidlinjr", "KidPw1").Get("Default.aspx"));
+            home = Browser.Text(portal.SignedIn(Host, "kidlinjr", "KidPw1").Get("Default.aspx"));
             Assert.Matches(Host + @"\|Users\|[^|]+\|Kid Lin<", home);
-            Assert.Equal(HttpStatusCode.Found, SignedIn(Host, "kidlinjr", "KidPw1").Get("admin/userDetails.aspx").StatusCode);
+            Assert.Equal(HttpStatusCode.Found, portal.SignedIn(Host, "kidlinjr", "KidPw1").Get("admin/userDetails.aspx").StatusCode);
         }
 
         [Fact]
@@ -52,7 +45,7 @@ namespace PortalTests
         [Fact]
         public void MyAccountIsShownAndSaved()
         {
-            Browser ann = SignedIn("TEST", "annaho", "AnnPw1");
+            Browser ann = portal.SignedIn("TEST", "annaho", "AnnPw1");
             string page = Browser.Text(ann.Get("account.aspx"));
             Assert.Contains("value=\"Buyer\"", page);
             Assert.Contains("Buyers", page);
@@ -61,7 +54,7 @@ namespace PortalTests
             Assert.Contains("value=\"Chief Buyer\"", page);
             Assert.Contains("CN=Ann Ho,OU=Staff", page);
 
-            Browser kid = SignedIn(Host, "kidlinjr", "KidPw1");
+            Browser kid = portal.SignedIn(Host, "kidlinjr", "KidPw1");
             Assert.Contains("value=\"Kid Lin\"", Browser.Text(kid.Get("account.aspx")));
             Assert.Contains("Account infomation have been saved.", Browser.Text(kid.Post("account.aspx", "sAMAccountName", "kidlinjr", "displayName", "Kid Lin Jr", "description", "intern")));
             Assert.Contains("value=\"Kid Lin Jr\"", Browser.Text(kid.Get("account.aspx")));
@@ -70,7 +63,7 @@ namespace PortalTests
         [Fact]
         public void AdminSeesAndSavesAnotherUsersDetails()
         {
-            Browser root = SignedIn("TEST", "root", "RootPw1");
+            Browser root = portal.SignedIn("TEST", "root", "RootPw1");
             Assert.Contains("value=\"Clerk\"", Browser.Text(root.Get("admin/userDetails.aspx?txtDomain=TEST&sAMAccountName=cidyu1")));
             root.Post("admin/userDetails.aspx?txtDomain=TEST&sAMAccountName=cidyu1", "sAMAccountName", "cidyu1", "title", "Head Clerk");
             Assert.Contains("value=\"Head Clerk\"", Browser.Text(root.Get("admin/userDetails.aspx?txtDomain=TEST&sAMAccountName=cidyu1")));
@@ -81,7 +74,7 @@ namespace PortalTests
         [Fact]
         public void SearchFiltersByNameTitleDepartmentGroupOuAndStatus()
         {
-            Browser root = SignedIn("TEST", "root", "RootPw1");
+            Browser root = portal.SignedIn("TEST", "root", "RootPw1");
             string Search(params string[] fields) => Cells(Browser.Text(root.Post("ldapResults.aspx", fields)));
 
             Assert.StartsWith("annaho|Ann Ho", Search("txtDomain", "TEST", "txtName", "Ho"));
@@ -100,7 +93,7 @@ namespace PortalTests
         [Fact]
         public void DirectoryActionsChangeTheDirectory()
         {
-            Browser root = SignedIn("TEST", "root", "RootPw1");
+            Browser root = portal.SignedIn("TEST", "root", "RootPw1");
             string Act(params string[] fields) => Regex.Match(Browser.Text(root.Post("ldapResults.aspx", fields)), "<p>([^<]*)</p>").Groups[1].Value;
             string Search(string name) => Cells(Browser.Text(root.Post("ldapResults.aspx", "txtDomain", "TEST", "txtName", name)));
             string dn = "CN=Eva Ng,CN=Users,DC=test,DC=local", moved = "CN=Eva Ng,OU=Staff,DC=test,DC=local";
@@ -133,7 +126,7 @@ namespace PortalTests
         [Fact]
         public void BrowseUsersInTheDomainAndOnThisComputer()
         {
-            Browser root = SignedIn("TEST", "root", "RootPw1");
+            Browser root = portal.SignedIn("TEST", "root", "RootPw1");
             Assert.Equal("annaho|Ann Ho|Ann|Ho|CN=Ann Ho,OU=Staff,DC=test,DC=local|Active",
                 Cells(Browser.Text(root.Post("browse_users.aspx", "txtDomain", "TEST", "txtName", "Ann", "comparator", "is"))));
             Assert.StartsWith("ben|Ben Ma|Ben|Ma|CN=Ben Ma,CN=Users,DC=test,DC=local|Disable",
@@ -147,7 +140,7 @@ namespace PortalTests
         [Fact]
         public void BrowseUsersAndGroupsChecksNamesAndFinds()
         {
-            Browser root = SignedIn("TEST", "root", "RootPw1");
+            Browser root = portal.SignedIn("TEST", "root", "RootPw1");
             Assert.Contains("The user(s) (nobody) not found in the domain TEST",
                 Browser.Text(root.Post("browse_users_groups.aspx", "txtDomain", "TEST", "txtUser", "annaho;nobody")));
             Assert.Contains("group|Buyers|", Cells(Browser.Text(root.Post("browse_users_groups.aspx", "txtDomain", "TEST", "txtName", "Buy", "comparator", "start", "btnFindNow", "Find"))));
@@ -159,12 +152,12 @@ namespace PortalTests
         [Fact]
         public void PasswordChangeRenewsTheTicketAndTheNewPasswordSignsIn()
         {
-            Browser cid = SignedIn("TEST", "cidyu1", "CidPw1");
+            Browser cid = portal.SignedIn("TEST", "cidyu1", "CidPw1");
             Assert.Contains("has been changed", Browser.Text(cid.Post("changePassword.aspx", "newPassword", "CidPw2")));
             Assert.Contains("has been changed", Browser.Text(cid.Post("changePassword.aspx", "newPassword", "CidPw3")));
             Assert.Equal(HttpStatusCode.Found, portal.NewBrowser().SignIn("TEST", "cidyu1", "CidPw3").StatusCode);
 
-            Browser lcl = SignedIn(Host, "lclchief", "LclPw1");
+            Browser lcl = portal.SignedIn(Host, "lclchief", "LclPw1");
             Assert.Contains("has been changed", Browser.Text(lcl.Post("changePassword.aspx", "newPassword", "LclPw2")));
             Assert.Contains("bad password", Browser.Text(portal.NewBrowser().SignIn(Host, "lclchief", "LclPw1")));
             Assert.Equal(HttpStatusCode.Found, portal.NewBrowser().SignIn(Host, "lclchief", "LclPw2").StatusCode);

@@ -20,13 +20,6 @@ namespace PortalTests
             this.portal = portal;
         }
 
-        private Browser User()
-        {
-            Browser browser = portal.NewBrowser();
-            Assert.Equal(HttpStatusCode.Found, browser.SignIn("TEST", "annaho", "AnnPw1").StatusCode);
-            return browser;
-        }
-
         private static string Upload(Browser browser, string page, string file, params string[] fields)
         {
             MultipartFormDataContent form = new MultipartFormDataContent();
@@ -48,7 +41,7 @@ namespace PortalTests
         [Fact]
         public void UploadedFilesAreServedFromTheirUrls()
         {
-            Browser browser = User();
+            Browser browser = portal.SignedIn("TEST", "annaho", "AnnPw1");
             Assert.Contains("at most 20 MB", Browser.Text(browser.Get("fileUpload.aspx")));
             string dir = Directory.CreateTempSubdirectory("vap-up").FullName;
             foreach (string name in new[] { "notes.txt", "minutes.pdf" })
@@ -64,7 +57,7 @@ namespace PortalTests
         [Fact]
         public void IconsAreExtractedFromIconFilesAndProgramsAndOldUploadsAreCleared()
         {
-            Browser browser = User();
+            Browser browser = portal.SignedIn("TEST", "annaho", "AnnPw1");
             string page = Upload(browser, "iconProcessor.aspx", Path.Combine(Data, "multi.ico"), "filePath", "", "iconSize", "32", "iconNum", "", "iconIndex", "0", "myAction", "NewFile");
             Assert.Contains("Icons was created successfully.", page);
             Assert.Contains("3 icons, from 0", page);
@@ -89,7 +82,7 @@ namespace PortalTests
         [Fact]
         public void IconBrowserWalksFoldersAndPagesThroughAProgramsIcons()
         {
-            Browser browser = User();
+            Browser browser = portal.SignedIn("TEST", "annaho", "AnnPw1");
             string many = Program("win32res", "icons.res"), folder = Path.GetDirectoryName(many);
             string page = Browser.Text(browser.Post("browseIcons.aspx", "file_path", Path.GetDirectoryName(folder), "myAction", "SearchFolder", "dir_list", Path.GetFileName(folder)));
             Assert.Contains(">icons.exe</option>", page);
@@ -107,7 +100,7 @@ namespace PortalTests
         [Fact]
         public void FileBrowserListsFoldersAndFiles()
         {
-            Browser browser = User();
+            Browser browser = portal.SignedIn("TEST", "annaho", "AnnPw1");
             Assert.Contains("value=\"" + Data + "\"", Browser.Text(browser.Get("browseFiles.aspx?current_path=" + Data)));
             HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, Portal.Url("GetFilesAndFolders.aspx/GetFiles"));
             request.Content = new StringContent("{\"currentFolder\":\"" + Path.Combine(Portal.Top, "tests") + "\"}", Encoding.UTF8, "application/json");
@@ -119,7 +112,7 @@ namespace PortalTests
         [Fact]
         public void PdfIsDownloadedOnlyFromTmp()
         {
-            Browser browser = User();
+            Browser browser = portal.SignedIn("TEST", "annaho", "AnnPw1");
             File.WriteAllText(Path.Combine(portal.Site, "tmp", "report.pdf"), "%PDF-1.4 report");
             HttpResponseMessage response = browser.Post("PdfDownload.aspx", "PdfFile", "report.pdf");
             Assert.Equal("application/pdf", response.Content.Headers.ContentType.MediaType);

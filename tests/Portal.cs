@@ -69,6 +69,13 @@ namespace PortalTests
         /// <summary>A browser of its own: cookies kept, redirects not followed.</summary>
         public Browser NewBrowser() => new Browser();
 
+        public Browser SignedIn(string domain, string user, string password)
+        {
+            Browser browser = new Browser();
+            Assert.Equal(HttpStatusCode.Found, browser.SignIn(domain, user, password).StatusCode);
+            return browser;
+        }
+
         public void Dispose()
         {
             Process.Start("kill", "-TERM " + server.Id).WaitForExit();

@@ -241,7 +241,6 @@ namespace System.Data.OleDb
 
         public bool Read() { return inner.Read(); }
         public bool IsDBNull(int i) { return inner.IsDBNull(i); }
-        public object this[int i] { get { return inner[i]; } }
         public object this[string name] { get { return inner[name]; } }
 
         public string GetString(int i)
