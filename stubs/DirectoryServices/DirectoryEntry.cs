@@ -26,7 +26,6 @@ namespace System.DirectoryServices
         private PropertyCollection properties;
         private DirectoryEntries children;
 
-        public DirectoryEntry() : this("") { }
         public DirectoryEntry(string path) : this(path, null, null) { }
         public DirectoryEntry(string path, string username, string password) : this(path, username, password, AuthenticationTypes.Secure) { }
 
@@ -61,7 +60,7 @@ namespace System.DirectoryServices
         {
             get
             {
-                if (!path.StartsWith("LDAP://", StringComparison.OrdinalIgnoreCase) && !path.StartsWith("GC://", StringComparison.OrdinalIgnoreCase)) return "";
+                if (!path.StartsWith("LDAP://", StringComparison.OrdinalIgnoreCase)) return "";
                 string rest = path.Substring(path.IndexOf("//") + 2);
                 int slash = rest.IndexOf('/');
                 if (slash >= 0) return rest.Substring(0, slash);
@@ -82,7 +81,7 @@ namespace System.DirectoryServices
                     return "WinNT:" + (rest.Contains(",") ? rest : rest + ",user");
                 }
                 if (path.StartsWith("IIS:", StringComparison.OrdinalIgnoreCase)) return path;
-                if (path.StartsWith("LDAP://", StringComparison.OrdinalIgnoreCase) || path.StartsWith("GC://", StringComparison.OrdinalIgnoreCase))
+                if (path.StartsWith("LDAP://", StringComparison.OrdinalIgnoreCase))
                 {
                     string rest = path.Substring(path.IndexOf("//") + 2);
                     int slash = rest.IndexOf('/');
@@ -110,7 +109,7 @@ namespace System.DirectoryServices
         {
             if (key.StartsWith("WinNT:") || key.StartsWith("IIS:")) return LocalPath(key);
             string server = Server;
-            return (path.StartsWith("GC:", StringComparison.OrdinalIgnoreCase) ? "GC://" : "LDAP://") + (server.Length > 0 ? server + "/" : "") + key;
+            return "LDAP://" + (server.Length > 0 ? server + "/" : "") + key;
         }
 
         private static string LocalPath(string key)

@@ -11,13 +11,12 @@ using System.Text.RegularExpressions;
 
 namespace System.DirectoryServices
 {
-    public enum SearchScope { Base = 0, OneLevel = 1, Subtree = 2 }
+    public enum SearchScope { Subtree = 2 }
 
     public class DirectorySearcher : Component
     {
         private readonly StringCollection propertiesToLoad = new StringCollection();
 
-        public DirectorySearcher() : this(null, null) { }
         public DirectorySearcher(string filter) : this(null, filter) { }
         public DirectorySearcher(DirectoryEntry searchRoot) : this(searchRoot, null) { }
 
@@ -51,8 +50,6 @@ namespace System.DirectoryServices
                 List<SearchResult> results = new List<SearchResult>();
                 foreach (DirectoryObject o in list.Where(o => o.IsLdap && DirectoryStore.IsUnder(o.Dn, baseDn)))
                 {
-                    if (SearchScope == SearchScope.Base && !o.Dn.Equals(baseDn, StringComparison.OrdinalIgnoreCase)) continue;
-                    if (SearchScope == SearchScope.OneLevel && !DirectoryStore.ParentDn(o.Dn).Equals(baseDn, StringComparison.OrdinalIgnoreCase)) continue;
                     Dictionary<string, List<object>> values = DirectoryStore.Visible(list, o);
                     int pos = 0;
                     if (!Matches(filter, ref pos, values, '&')) continue;
