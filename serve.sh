@@ -20,16 +20,19 @@ mono_pid=
 trap 'kill $mono_pid $nginx_pid 2>/dev/null; wait; rm -rf "$run"' EXIT
 trap 'exit 0' INT TERM
 echo "Serving http://127.0.0.1:$port/"
+fastcgi-mono-server4 /applications=/:"$site" /socket=tcp:127.0.0.1:$fcgi /printlog=false >> "$run/mono.log" 2>&1 &
+mono_pid=$!
 # IIS restarts an application whenever its web.config changes, also when the application saved it
-# itself (settings, bulletins setup); Mono's ASP.NET holds that reload back, so the server restarts here.
-stamp=
+# itself (settings, bulletins setup); Mono's ASP.NET holds that reload back, but restarts the
+# application when Global.asax changes. So once web.config has stopped changing, Global.asax is touched.
+stamp=$(stat -c '%y %s' "$site/web.config")
+seen=$stamp
 while kill -0 $nginx_pid 2>/dev/null; do
-    now=$(stat -c %y "$site/web.config")
-    if [ "$now" != "$stamp" ]; then
-        if [ -n "$mono_pid" ]; then kill $mono_pid; wait $mono_pid || true; fi
-        fastcgi-mono-server4 /applications=/:"$site" /socket=tcp:127.0.0.1:$fcgi /printlog=false >> "$run/mono.log" 2>&1 &
-        mono_pid=$!
+    sleep 0.5
+    now=$(stat -c '%y %s' "$site/web.config")
+    if [ "$now" != "$stamp" ] && [ "$now" = "$seen" ] && [ "${now##* }" != 0 ]; then
+        touch "$site/Global.asax"
         stamp=$now
     fi
-    sleep 1
+    seen=$now
 done

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
 namespace PortalTests
@@ -126,6 +127,9 @@ namespace PortalTests
             Assert.Contains("Invalid product code, 30 days trial version applied.", page);
             Assert.Contains("This proudct will expire on", page);
             Assert.Matches("key=\"product_code\" value=\"[^\"]+\"", File.ReadAllText(Path.Combine(portal.Site, "web.config")));
+            // The save restarts the application (serve.sh touches Global.asax): the next save reaches a fresh one.
+            string config = Path.Combine(portal.Site, "web.config"), asax = Path.Combine(portal.Site, "Global.asax");
+            for (int i = 0; i < 40 && File.GetLastWriteTimeUtc(asax) < File.GetLastWriteTimeUtc(config); i++) Thread.Sleep(250);
 
             page = Browser.Text(admin.Post("settings.aspx", "txtUsername", @"TEST\svc", "txtPassword", "SvcPw1", "txtDomainList", "TEST", "txtDataDateStr", "",
                 "txtProductCode", "", "txtLicenseTo", "Example Co", "actionVerb", "save license"));

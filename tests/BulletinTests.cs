@@ -28,7 +28,7 @@ namespace PortalTests
             return all;
         }
 
-        // The server restarts after web.config changes: wait until the setup page shows the value.
+        // The application restarts after web.config changes: wait until the setup page shows the value.
         private string SetupPageOnce(Browser browser, string expected)
         {
             string page = "";
@@ -48,7 +48,6 @@ namespace PortalTests
                 admin.Post("bulletins/SetupDatabase.aspx", With(MySql, "actionverb", "test"));
                 admin.Post("bulletins/SetupDatabase.aspx", With(MySql, "actionverb", "save"));
                 Assert.Contains("value=\"vapadmin\"", SetupPageOnce(admin, "value=\"vapadmin\""));
-                admin = portal.SignedIn("TEST", "root", "RootPw1");
             }
             return admin;
         }
@@ -78,7 +77,6 @@ namespace PortalTests
             Assert.Contains("name=\"dbName\" value=\"vap\"", page);
             Assert.Contains("name=\"dbPasswd\" value=\"pw1\"", page);
 
-            admin = portal.SignedIn("TEST", "root", "RootPw1");
             Assert.Contains("Access denied for user 'vapadmin'", Browser.Text(admin.Post("bulletins/SetupDatabase.aspx",
                 "dbType", "mysql", "dbServer", "127.0.0.1", "dbInstance", "", "dbPort", "3306", "dbUser", "vapadmin", "dbPasswd", "wrong", "dbName", "vaportal", "actionverb", "test")));
             page = Browser.Text(admin.Post("bulletins/SetupDatabase.aspx", With(MySql, "actionverb", "test")));

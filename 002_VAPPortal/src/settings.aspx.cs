@@ -108,7 +108,7 @@ namespace VAP_Portal
         void saveAdminSettings()
         {
 
-            SortedList adminSettings = (SortedList)Cache.Get("adminSettings");
+            SortedList adminSettings = (SortedList)Cache.Get("adminSettings") ?? DBUtils.readAdminSettings(connStr);
            
             using (OleDbConnection conn = new OleDbConnection(connStr))
             {
@@ -250,7 +250,7 @@ namespace VAP_Portal
                 
             
 
-            SortedList adminSettings = (SortedList)Cache.Get("adminSettings");
+            SortedList adminSettings = (SortedList)Cache.Get("adminSettings") ?? DBUtils.readAdminSettings(connStr);
             adminSettings["dataDateStr"] = dataDateStr;
             Cache["adminSettings"] = adminSettings;
         }
