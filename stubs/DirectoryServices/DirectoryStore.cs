@@ -2,8 +2,9 @@
 // computer's accounts and the IIS metabase), used where Mono's assembly cannot reach one.
 // Everything lives in one plain text file named by the appSetting "DirectoryFile" (relative to the
 // application's folder); its absolute path is also put into the environment as DIRECTORY_FILE for
-// the native logon stand-in and the programs the application starts, which use it without a setting. The file is read when first used (again when it changes on disk) and
-// written back on every change. Entries are separated by blank lines; '#' starts a comment line:
+// the native logon stand-in and the programs the application starts, which use it without a setting. The file is read when first used (again when it changes on disk,
+// and before every change) and written back on every change, under a lock on the file that keeps
+// other processes out from the read to the write. Entries are separated by blank lines; '#' starts a comment line:
 //   dn: CN=Alice Smith,CN=Users,DC=corp,DC=example     (domain objects: their distinguished name)
 //   dn: WinNT:alice,user                               (this computer's users and groups)
 //   dn: IIS://localhost/W3SVC/1/ROOT                   (metabase keys)
@@ -75,19 +76,44 @@ namespace System.DirectoryServices
             lock (sync)
             {
                 string file = FileName;
-                DateTime stamp = File.Exists(file) ? File.GetLastWriteTimeUtc(file) : DateTime.MinValue;
-                if (stamp != loaded)
+                using (FileStream stream = Locked(file))
                 {
-                    objects = File.Exists(file) ? Parse(File.ReadAllLines(file)) : new List<DirectoryObject>();
-                    loaded = stamp;
+                    DateTime stamp = File.GetLastWriteTimeUtc(file);
+                    if (changed || stamp != loaded)
+                    {
+                        objects = Parse(new StreamReader(stream).ReadToEnd().Split('\n'));
+                        loaded = stamp;
+                    }
+                    T result = action(objects);
+                    if (changed)
+                    {
+                        byte[] text = Encoding.UTF8.GetBytes(Format(objects));
+                        stream.SetLength(0);
+                        stream.Write(text, 0, text.Length);
+                        stream.Flush();
+                        loaded = File.GetLastWriteTimeUtc(file);
+                    }
+                    return result;
                 }
-                T result = action(objects);
-                if (changed)
+            }
+        }
+
+        // The file, opened and locked against other processes (an fcntl lock under Mono, released
+        // when the file is closed); waits while another process holds it.
+        private static FileStream Locked(string file)
+        {
+            FileStream stream = new FileStream(file, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+            while (true)
+            {
+                try
                 {
-                    File.WriteAllText(file, Format(objects));
-                    loaded = File.GetLastWriteTimeUtc(file);
+                    stream.Lock(0, 1);
+                    return stream;
                 }
-                return result;
+                catch (IOException)
+                {
+                    Threading.Thread.Sleep(10);
+                }
             }
         }
 
