@@ -63,6 +63,7 @@ namespace PortalTests
             Assert.Contains("3 icons, from 0", page);
             Assert.Contains("/icons/icon_2.ico", page);
             Assert.Equal(new byte[] { 0, 0, 1, 0 }, File.ReadAllBytes(Path.Combine(portal.Site, "icons", "icon_2.ico")).Take(4));
+            Assert.Contains("3 icons, from 0", Browser.Text(browser.Post("iconProcessor.aspx", "filePath", "multi.ico", "iconSize", "16", "iconNum", "", "iconIndex", "0", "myAction", "NewFile")));
 
             page = Upload(browser, "iconProcessor.aspx", Program("win32icon", "multi.ico"), "filePath", "", "iconSize", "48", "iconNum", "", "iconIndex", "0", "myAction", "NewFile");
             Assert.Contains("1 icons, from 0", page);
@@ -83,18 +84,20 @@ namespace PortalTests
         public void IconBrowserWalksFoldersAndPagesThroughAProgramsIcons()
         {
             Browser browser = portal.SignedIn("TEST", "annaho", "AnnPw1");
-            string many = Program("win32res", "icons.res"), folder = Path.GetDirectoryName(many);
+            string folder = Path.GetDirectoryName(Program("win32res", "icons.res"));
             string page = Browser.Text(browser.Post("browseIcons.aspx", "file_path", Path.GetDirectoryName(folder), "myAction", "SearchFolder", "dir_list", Path.GetFileName(folder)));
-            Assert.Contains(">icons.exe</option>", page);
-
-            page = Browser.Text(browser.Post("browseIcons.aspx", "file_path", folder, "myAction", "NewFile", "file_list", many));
+            // The pages' own paths, with the Windows separator the page puts in.
+            static string Shown(string page, string pattern) => WebUtility.HtmlDecode(Regex.Match(page, pattern).Groups[1].Value);
+            page = Browser.Text(browser.Post("browseIcons.aspx", "file_path", Shown(page, "name=\"file_path\" value=\"([^\"]*)\""), "myAction", "NewFile",
+                "file_list", Shown(page, "<option value=\"([^\"]*)\">icons.exe</option>")));
             Assert.Contains("25 icons, from 0", page);
             Assert.Contains("/icons/icon_19.ico", page);
-            page = Browser.Text(browser.Post("browseIcons.aspx", "file_path", many, "myAction", "Next", "iconNum", "25", "iconIndex", "0"));
+            string shown = Shown(page, "name=\"file_path\" value=\"([^\"]*)\"");
+            page = Browser.Text(browser.Post("browseIcons.aspx", "file_path", shown, "myAction", "Next", "iconNum", "25", "iconIndex", "0"));
             Assert.Contains("25 icons, from 20", page);
             Assert.Contains("/icons/icon_4.ico", page);
             Assert.DoesNotContain("/icons/icon_5.ico", page);
-            Assert.Contains("25 icons, from 0", Browser.Text(browser.Post("browseIcons.aspx", "file_path", many, "myAction", "Previous", "iconNum", "25", "iconIndex", "20")));
+            Assert.Contains("25 icons, from 0", Browser.Text(browser.Post("browseIcons.aspx", "file_path", shown, "myAction", "Previous", "iconNum", "25", "iconIndex", "20")));
         }
 
         [Fact]

@@ -13,7 +13,8 @@
  * under Mono on Linux an HICON is a libgdiplus GpBitmap*, which Icon.FromHandle wraps (by
  * GdipCreateBitmapFromHICON, a copy) and Icon.Save writes as a 32-bit .ico. The handles are
  * never freed, as on Windows without DestroyIcon. Bad or unreadable files give 0.
- * The file name arrives as UTF-8 (Mono marshals LPTStr with CharSet.Auto as char* on Linux).
+ * The file name arrives as UTF-8 (Mono marshals LPTStr with CharSet.Auto as char* on Linux); as the
+ * DLL takes Windows paths, its backslashes are read as slashes.
  */
 #include <dlfcn.h>
 #include <pthread.h>
@@ -183,7 +184,10 @@ int GetIcons(const char *fileName, int iconIndex, int cxIcon, int cyIcon,
              void **phicon, uintptr_t *piconid, unsigned maxIcons, unsigned flags)
 {
     (void)flags;
-    FILE *in_file = fileName ? fopen(fileName, "rb") : NULL;
+    char *name = fileName ? strdup(fileName) : NULL, *c;
+    for (c = name; c && *c; c++) if (*c == '\\') *c = '/';
+    FILE *in_file = name ? fopen(name, "rb") : NULL;
+    free(name);
     if (!in_file) return 0;
     Buf f = { NULL, 0 };
     long size = fseek(in_file, 0, SEEK_END) == 0 ? ftell(in_file) : -1;
