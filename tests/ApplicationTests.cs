@@ -126,9 +126,9 @@ namespace PortalTests
                 "txtProductCode", "1111-2222-3333-4444-5555-66666", "txtLicenseTo", "Example Co", "actionVerb", "save license"));
             Assert.Contains("Invalid product code, 30 days trial version applied.", page);
             Assert.Contains("This proudct will expire on", page);
-            Assert.Matches("key=\"product_code\" value=\"[^\"]+\"", File.ReadAllText(Path.Combine(portal.Site, "web.config")));
-            // The save restarts the application (serve.sh touches Global.asax): the next save reaches a fresh one.
             string config = Path.Combine(portal.Site, "web.config"), asax = Path.Combine(portal.Site, "Global.asax");
+            Assert.Matches("key=\"product_code\" value=\"[^\"]+\"", File.ReadAllText(config));
+            // The save restarts the application (serve.sh touches Global.asax): the next save reaches a fresh one.
             for (int i = 0; i < 40 && File.GetLastWriteTimeUtc(asax) < File.GetLastWriteTimeUtc(config); i++) Thread.Sleep(250);
 
             page = Browser.Text(admin.Post("settings.aspx", "txtUsername", @"TEST\svc", "txtPassword", "SvcPw1", "txtDomainList", "TEST", "txtDataDateStr", "",

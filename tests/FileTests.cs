@@ -92,12 +92,12 @@ namespace PortalTests
                 "file_list", Shown(page, "<option value=\"([^\"]*)\">icons.exe</option>")));
             Assert.Contains("25 icons, from 0", page);
             Assert.Contains("/icons/icon_19.ico", page);
-            string shown = Shown(page, "name=\"file_path\" value=\"([^\"]*)\"");
-            page = Browser.Text(browser.Post("browseIcons.aspx", "file_path", shown, "myAction", "Next", "iconNum", "25", "iconIndex", "0"));
+            string many = Shown(page, "name=\"file_path\" value=\"([^\"]*)\"");
+            page = Browser.Text(browser.Post("browseIcons.aspx", "file_path", many, "myAction", "Next", "iconNum", "25", "iconIndex", "0"));
             Assert.Contains("25 icons, from 20", page);
             Assert.Contains("/icons/icon_4.ico", page);
             Assert.DoesNotContain("/icons/icon_5.ico", page);
-            Assert.Contains("25 icons, from 0", Browser.Text(browser.Post("browseIcons.aspx", "file_path", shown, "myAction", "Previous", "iconNum", "25", "iconIndex", "20")));
+            Assert.Contains("25 icons, from 0", Browser.Text(browser.Post("browseIcons.aspx", "file_path", many, "myAction", "Previous", "iconNum", "25", "iconIndex", "20")));
         }
 
         [Fact]
