@@ -60,6 +60,9 @@ namespace PortalTests
             return Regex.Match(page, "name=\"topicID\" value=\"(\\d+)\"").Groups[1].Value;
         }
 
+        private static int Connections() =>
+            int.Parse(Portal.Run("mysql", "-u root -N -e \"SELECT COUNT(*) FROM information_schema.processlist WHERE user='vapadmin'\""));
+
         private static string Row(Browser browser, string id) =>
             Regex.Match(Browser.Text(browser.Get("bulletins/Bulletins.aspx")), "<tr><td>" + id + "</td>.*?</tr>", RegexOptions.Singleline).Value;
 
@@ -79,6 +82,9 @@ namespace PortalTests
 
             Assert.Contains("Access denied for user 'vapadmin'", Browser.Text(admin.Post("bulletins/SetupDatabase.aspx",
                 "dbType", "mysql", "dbServer", "127.0.0.1", "dbInstance", "", "dbPort", "3306", "dbUser", "vapadmin", "dbPasswd", "wrong", "dbName", "vaportal", "actionverb", "test")));
+            Portal.Run("mysql", "-u root -e \"CREATE USER IF NOT EXISTS 'semi'@'localhost' IDENTIFIED BY 'pw;1'; GRANT ALL PRIVILEGES ON *.* TO 'semi'@'localhost'\"");
+            Assert.Contains("The connection is successful.", Browser.Text(admin.Post("bulletins/SetupDatabase.aspx",
+                "dbType", "mysql", "dbServer", "127.0.0.1", "dbInstance", "", "dbPort", "3306", "dbUser", "semi", "dbPasswd", "pw;1", "dbName", "vaportal", "actionverb", "test")));
             page = Browser.Text(admin.Post("bulletins/SetupDatabase.aspx", With(MySql, "actionverb", "test")));
             Assert.Contains("The connection is successful. The test time is ", page);
             Assert.Contains("The vaportal database has been created and initalized successfully.", page);
@@ -129,9 +135,11 @@ namespace PortalTests
             Browser admin = Bulletins();
             string id = Create(admin, "View " + Guid.NewGuid());
             Assert.Contains("<td>0</td><td>0</td><td>1</td>", Row(admin, id));
+            int connections = Connections();
             admin.Post("bulletins/viewBulletin.aspx", "topicID", id);
             admin.Post("bulletins/viewBulletin.aspx", "topicID", id);
             Assert.Contains("<td>2</td><td>0</td><td>1</td>", Row(admin, id));
+            Assert.True(Connections() <= connections + 1, "a view leaves its database connection open");
 
             string page = Browser.Text(admin.Post("bulletins/viewBulletin.aspx", "topicID", id, "actionVerb", "reply", "subject", "Seen it", "description", "Thanks"));
             Assert.Contains("Your reply has been saved.", page);

@@ -56,8 +56,7 @@ namespace VAP_Portal
                         
 						if (log.IsDebugEnabled) log.Debug("Login user: " + Request.Form["txtUsername"] + ", fullname: " + adAuth.GetFullName());
 
-						String ivStr = Request.Form["txtDomain"] + "*" + Request.Form["txtUsername"];						
-						TripleDESImpl BdecInst = new TripleDESImpl(ivStr, ivStr);
+						TripleDESImpl BdecInst = UserData.PasswordCipher(Request.Form["txtDomain"], Request.Form["txtUsername"]);
                         groups = Request.Form["txtDomain"] + "|" + groups; 			
 						groups += BdecInst.Encrypt(Request.Form["txtPassword"]);
                         groups = groups + "|" + adAuth.GetFullName();
@@ -85,7 +84,7 @@ namespace VAP_Portal
                         if (log.IsDebugEnabled) log.Debug("The cookie is added successfully.");
 						
 						//Redirect to requested page
-                        Response.Redirect(FormsAuthentication.GetRedirectUrl(Request.Form["txtUsername"], isPersistent));
+                        Response.Redirect(FormsAuthentication.GetRedirectUrl(Request.Form["txtUsername"], isPersistent), false);
 					}
                     else
                     {

@@ -209,8 +209,7 @@ namespace VAP_Portal
             FormsAuthenticationTicket authCookieData = System.Web.Security.FormsAuthentication.Decrypt(authCookie.Value);
             string[] userData = authCookieData.UserData.Split('|');
 
-            string ivStr = userData[0] + "*" + this.Context.User.Identity.Name;
-            TripleDESImpl BdecInst = new TripleDESImpl(ivStr, ivStr);
+            TripleDESImpl BdecInst = UserData.PasswordCipher(userData[0], this.Context.User.Identity.Name);
             int logOn = VAP_Utilities.LogonUser(HttpContext.Current.User.Identity.Name, userData[0], BdecInst.Decrypt(userData[userData.Length - 2]), 3, 0, out token);
             if (logOn > 0)
             {
@@ -273,7 +272,7 @@ namespace VAP_Portal
             FormsAuthenticationTicket authCookieData = System.Web.Security.FormsAuthentication.Decrypt(authCookie.Value);
             string[] userData = authCookieData.UserData.Split('|');
 
-            TripleDESImpl BdecInst = new TripleDESImpl(userData[0] + "*" + this.Context.User.Identity.Name, userData[0] + "*" + this.Context.User.Identity.Name);
+            TripleDESImpl BdecInst = UserData.PasswordCipher(userData[0], this.Context.User.Identity.Name);
             VAP_Utilities v = new VAP_Utilities();
 
             if (v.impersonateValidUser(this.Context.User.Identity.Name, userData[0], BdecInst.Decrypt(userData[userData.Length - 2])))

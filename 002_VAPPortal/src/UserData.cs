@@ -1,4 +1,5 @@
 using System;
+using System.Text;
 using System.Web;
 using System.Web.Security;
 using System.Collections;
@@ -34,6 +35,17 @@ namespace VAP_Portal
             }
         }
 
+        /// <summary>
+        /// The cipher of the password kept in the ticket: its IV is "domain*user", its key the machine
+        /// key's hash of that text, which only this server can make.
+        /// </summary>
+        public static TripleDESImpl PasswordCipher(String domain, String user)
+        {
+            String ivStr = domain + "*" + user;
+            String signed = MachineKey.Encode(Encoding.UTF8.GetBytes(ivStr), MachineKeyProtection.Validation);
+            return new TripleDESImpl(signed.Substring(signed.Length - 24), ivStr);
+        }
+
         private void ExtractUserData(HttpContext context)
         {
             HttpCookie authCookie = context.Request.Cookies.Get(FormsAuthentication.FormsCookieName);
@@ -55,8 +67,7 @@ namespace VAP_Portal
             data = data.Substring(0, data.LastIndexOf('|'));
             encryptedPassword = data.Substring(data.LastIndexOf('|') + 1);
 
-            String key = domain + "*" + context.User.Identity.Name;
-            TripleDESImpl des = new TripleDESImpl(key, key);
+            TripleDESImpl des = PasswordCipher(domain, context.User.Identity.Name);
             try
             {
                 plainTextPassword = des.Decrypt(encryptedPassword);

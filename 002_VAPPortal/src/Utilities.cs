@@ -16,7 +16,7 @@ namespace VAP_Portal
         public TripleDESImpl(string encryptionKey, string IV)
         {
             if (string.IsNullOrEmpty(encryptionKey))
-                throw new ArgumentNullException("'encryptionKey' parameter cannot be null.", "encryptionKey");
+                throw new ArgumentNullException("encryptionKey", "'encryptionKey' parameter cannot be null.");
 
             if (string.IsNullOrEmpty(IV))
                 throw new ArgumentException("'IV' parameter cannot be null or empty.", "IV");
@@ -58,23 +58,29 @@ namespace VAP_Portal
 
         public string Encrypt(string textToEncrypt)
         {
-            TripleDESCryptoServiceProvider des = new TripleDESCryptoServiceProvider();
-            des.Key = EncryptionKey;
-            des.IV = IV;
+            using (TripleDESCryptoServiceProvider des = new TripleDESCryptoServiceProvider())
+            {
+                des.Key = EncryptionKey;
+                des.IV = IV;
 
-            byte[] inputBytes = Encoding.ASCII.GetBytes(textToEncrypt);
-            return Convert.ToBase64String(des.CreateEncryptor().TransformFinalBlock(inputBytes, 0, inputBytes.Length));
+                byte[] inputBytes = Encoding.UTF8.GetBytes(textToEncrypt);
+                using (ICryptoTransform encryptor = des.CreateEncryptor())
+                    return Convert.ToBase64String(encryptor.TransformFinalBlock(inputBytes, 0, inputBytes.Length));
+            }
         }
 
         public string Decrypt(string textToDecrypt)
         {
             byte[] inputBytes = Convert.FromBase64String(textToDecrypt);
 
-            TripleDESCryptoServiceProvider des = new TripleDESCryptoServiceProvider();
-            des.Key = EncryptionKey;
-            des.IV = IV;
+            using (TripleDESCryptoServiceProvider des = new TripleDESCryptoServiceProvider())
+            {
+                des.Key = EncryptionKey;
+                des.IV = IV;
 
-            return Encoding.ASCII.GetString(des.CreateDecryptor().TransformFinalBlock(inputBytes, 0, inputBytes.Length));
+                using (ICryptoTransform decryptor = des.CreateDecryptor())
+                    return Encoding.UTF8.GetString(decryptor.TransformFinalBlock(inputBytes, 0, inputBytes.Length));
+            }
         }
    }
 }

@@ -41,8 +41,7 @@ namespace VAP_Portal
                 String plainTextOldPassword = ticket.UserData;
                 plainTextOldPassword = plainTextOldPassword.Substring(0, plainTextOldPassword.LastIndexOf('|'));
 
-                String key = target_domain + "*" + this.Context.User.Identity.Name;
-                TripleDESImpl des = new TripleDESImpl(key, key);
+                TripleDESImpl des = UserData.PasswordCipher(target_domain, this.Context.User.Identity.Name);
 
                 try
                 {

@@ -72,31 +72,31 @@ namespace VAP_Portal.bulletins
         private string generateMSSQLStr()
         {
             StringBuilder connStr = new StringBuilder("Provider=SQLOLEDB;Server=");
-            connStr.Append(Request.Form["dbServer"]);
+            connStr.Append(formValue("dbServer"));
             if (!Request.Form["dbInstance"].ToUpper().Equals("MSSQLSERVER"))
             {
-                connStr.Append("\\").Append(Request.Form["dbInstance"]);
+                connStr.Append("\\").Append(formValue("dbInstance"));
             }
             if (Request.Form["actionverb"] == "test")
             {
                 if (!String.IsNullOrEmpty(Request.Form["dbPort"]) && !Request.Form["dbPort"].Equals("1433"))
                 {
-                    connStr.Append(";Port=").Append(Request.Form["dbPort"]).Append(";Database=master;UID=").Append(Request.Form["dbUser"]).Append(";PWD=").Append(Request.Form["dbPasswd"]);
+                    connStr.Append(";Port=").Append(formValue("dbPort")).Append(";Database=master;UID=").Append(formValue("dbUser")).Append(";PWD=").Append(formValue("dbPasswd"));
                 }
                 else
                 {
-                    connStr.Append(";Database=master;UID=").Append(Request.Form["dbUser"]).Append(";PWD=").Append(Request.Form["dbPasswd"]);
+                    connStr.Append(";Database=master;UID=").Append(formValue("dbUser")).Append(";PWD=").Append(formValue("dbPasswd"));
                 }
             }
             else if (!String.IsNullOrEmpty(Request.Form["dbName"]))
             {
                 if (!String.IsNullOrEmpty(Request.Form["dbPort"]) && !Request.Form["dbPort"].Equals("1433"))
                 {
-                    connStr.Append(";Port=").Append(Request.Form["dbPort"]).Append(";Database=").Append(Request.Form["dbName"]).Append(";UID=").Append(Request.Form["dbUser"]).Append(";PWD=").Append(Request.Form["dbPasswd"]);
+                    connStr.Append(";Port=").Append(formValue("dbPort")).Append(";Database=").Append(formValue("dbName")).Append(";UID=").Append(formValue("dbUser")).Append(";PWD=").Append(formValue("dbPasswd"));
                 }
                 else
                 {
-                    connStr.Append(";Database=").Append(Request.Form["dbName"]).Append(";UID=").Append(Request.Form["dbUser"]).Append(";PWD=").Append(Request.Form["dbPasswd"]);
+                    connStr.Append(";Database=").Append(formValue("dbName")).Append(";UID=").Append(formValue("dbUser")).Append(";PWD=").Append(formValue("dbPasswd"));
                 }
             }
             else
@@ -109,32 +109,32 @@ namespace VAP_Portal.bulletins
         private string generateMySQLStr()
         {
             StringBuilder connStr = new StringBuilder("Provider=SQLOLEDB;Server=");
-            connStr.Append(Request.Form["dbServer"]);
+            connStr.Append(formValue("dbServer"));
             if (Request.Form["actionverb"] == "test")
             {
                 if (!String.IsNullOrEmpty(Request.Form["dbPort"]) && !Request.Form["dbPort"].Equals("3306"))
                 {
-                    connStr.Append(";Port=").Append(Request.Form["dbPort"]).Append(";Database=mysql;User ID=").Append(Request.Form["dbUser"]).Append(";Password=").Append(Request.Form["dbPasswd"]);
+                    connStr.Append(";Port=").Append(formValue("dbPort")).Append(";Database=mysql;User ID=").Append(formValue("dbUser")).Append(";Password=").Append(formValue("dbPasswd"));
                 }
                 else
                 {
-                    connStr.Append(";Database=mysql;User ID=").Append(Request.Form["dbUser"]).Append(";Password=").Append(Request.Form["dbPasswd"]);
+                    connStr.Append(";Database=mysql;User ID=").Append(formValue("dbUser")).Append(";Password=").Append(formValue("dbPasswd"));
                 }
             }
             else if (!String.IsNullOrEmpty(Request.Form["dbName"]))
             {
                 if (!String.IsNullOrEmpty(Request.Form["dbPort"]) && !Request.Form["dbPort"].Equals("3306"))
                 {
-                    connStr.Append(";Port=").Append(Request.Form["dbPort"]).Append(";Database=").Append(Request.Form["dbName"]).Append(";User ID=").Append(Request.Form["dbUser"]).Append(";Password=").Append(Request.Form["dbPasswd"]);
+                    connStr.Append(";Port=").Append(formValue("dbPort")).Append(";Database=").Append(formValue("dbName")).Append(";User ID=").Append(formValue("dbUser")).Append(";Password=").Append(formValue("dbPasswd"));
                 }
                 else
                 {
-                    connStr.Append(";Database=").Append(Request.Form["dbName"]).Append(";User ID=").Append(Request.Form["dbUser"]).Append(";Password=").Append(Request.Form["dbPasswd"]);
+                    connStr.Append(";Database=").Append(formValue("dbName")).Append(";User ID=").Append(formValue("dbUser")).Append(";Password=").Append(formValue("dbPasswd"));
                 }
             }
             else if (!String.IsNullOrEmpty(Request.Form["dbPort"]) && !Request.Form["dbPort"].Equals("3306"))
             {
-                connStr.Append(";Port=").Append(Request.Form["dbPort"]).Append(";Database=vaportal;User ID=vapuser;Password=CHANGE_ME");
+                connStr.Append(";Port=").Append(formValue("dbPort")).Append(";Database=vaportal;User ID=vapuser;Password=CHANGE_ME");
             }
             else
             {
@@ -151,17 +151,26 @@ namespace VAP_Portal.bulletins
 
             if (Request.Form["actionverb"] == "test")
             {
-                connStr.Append("User ID=").Append(Request.Form["dbUser"]).Append(";Password=").Append(Request.Form["dbPasswd"]).Append(";");
+                connStr.Append("User ID=").Append(formValue("dbUser")).Append(";Password=").Append(formValue("dbPasswd")).Append(";");
             }
             else if (!String.IsNullOrEmpty(Request.Form["dbUser"]) && !Request.Form["dbUser"].Equals("system"))
             {
-                connStr.Append("User ID=").Append(Request.Form["dbUser"]).Append(";Password=").Append(Request.Form["dbPasswd"]).Append(";");
+                connStr.Append("User ID=").Append(formValue("dbUser")).Append(";Password=").Append(formValue("dbPasswd")).Append(";");
             }
             else
             {
                 connStr.Append("User ID=vapuser;Password=CHANGE_ME;");
             }
             return connStr.ToString();
+        }
+
+        // A posted value as a connection string must hold it: in quotes where it has a separator or a quote.
+        private string formValue(string name)
+        {
+            string value = Request.Form[name];
+            if (value == null || value.IndexOfAny(new char[] { ';', '"', '\'' }) < 0)
+                return value;
+            return "\"" + value.Replace("\"", "\"\"") + "\"";
         }
 
         private string testDBConnection(String connStr, string strSql)

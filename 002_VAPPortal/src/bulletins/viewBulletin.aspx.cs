@@ -58,6 +58,8 @@ namespace VAP_Portal.bulletins
             catch (Exception)
             {
             }
+            if (conn != null)
+                conn.Close();
        }
 
 

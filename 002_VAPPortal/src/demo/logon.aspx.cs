@@ -48,8 +48,7 @@ namespace VAP_Portal.demo
 						String groups = "";
 
                         //Create the ticket, and add the groups.
-						string ivStr = "RALNEDOR*" + Request.Form["txtUsername"];
-						TripleDESImpl BdecInst = new TripleDESImpl(ivStr, ivStr);
+						TripleDESImpl BdecInst = UserData.PasswordCipher("RALNEDOR", Request.Form["txtUsername"]);
 						groups = "RALNEDOR" + "|" + "Domain Admins|Administrators|"; 			
                         groups += BdecInst.Encrypt("<DEMO_PASSWORD>");
 
@@ -75,7 +74,7 @@ namespace VAP_Portal.demo
                         Session["MyDomain"] = "RALNEDOR";
 
 						//Redirect to requested page
-                        Response.Redirect(FormsAuthentication.GetRedirectUrl(Request.Form["txtUsername"], isPersistent));
+                        Response.Redirect(FormsAuthentication.GetRedirectUrl(Request.Form["txtUsername"], isPersistent), false);
 					}
                     else
                     {
