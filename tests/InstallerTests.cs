@@ -41,7 +41,7 @@ namespace PortalTests
             return output;
         }
 
-        private string Install() => Setup("install", new[] { "/targetsite=/LM/W3SVC/1", "/targetvdir=VAPortal", "/targetdir=" + Site,
+        private string Install(string site = "1") => Setup("install", new[] { "/targetsite=/LM/W3SVC/" + site, "/targetvdir=VAPortal", "/targetdir=" + Site,
             "/targetapppool=VAPortalPool", "/programMenuFolder=" + Path.Combine(work, "menu"), "/originalDatabase=" + Path.Combine(work, "cd", "vaportal.mdb") });
 
         [Fact]
@@ -60,6 +60,18 @@ namespace PortalTests
             Assert.Contains("ScriptMaps: .aspx," + Path.Combine(Portal.Top, "stubs", "aspnet_regiis", "bin") + @"\Microsoft.NET\Framework\v2.0.50727\aspnet_isapi.dll", vdir);
 
             Assert.Contains("IIS Site Name Not Specified!", Setup("install", "/targetvdir=VAPortal", "/targetdir=" + Site));
+        }
+
+        [Fact]
+        public void InstallSetsTheApplicationPoolOnTheTargetSite()
+        {
+            File.AppendAllText(Metabase, "\ndn: IIS://localhost/W3SVC/2\nServerBindings: :8081:\n\ndn: IIS://localhost/W3SVC/2/ROOT\nPath: /srv/www2\n\n" +
+                "dn: IIS://localhost/W3SVC/2/ROOT/VAPortal\nPath: /srv/www2/VAPortal\n");
+            Install("2");
+            string metabase = File.ReadAllText(Metabase);
+            int site2 = metabase.IndexOf("dn: IIS://localhost/W3SVC/2\n");
+            Assert.DoesNotContain("AppPoolId", metabase.Substring(0, site2));
+            Assert.Contains("AppPoolId: VAPortalPool", metabase.Substring(metabase.IndexOf("dn: IIS://localhost/W3SVC/2/ROOT/VAPortal")));
         }
 
         [Fact]

@@ -51,7 +51,7 @@ namespace InstallerCustomActions
                 RegisterScriptMaps(targetSite, targetVDir);
                 string domain = "localhost";
                 string targetApplicationPool = Context.Parameters["targetapppool"];
-                AssignApplicationPool(domain, targetVDir, targetApplicationPool);               
+                AssignApplicationPool(domain + "/" + targetSite, targetVDir, targetApplicationPool);               
             }
             catch (Exception ex)
             {               
@@ -111,7 +111,7 @@ namespace InstallerCustomActions
                 MessageBox.Show(ex.Message);
             }
 
-            base.Rollback(savedState);
+            base.Uninstall(savedState);
         }
 
         /// <summary>
@@ -253,16 +253,18 @@ namespace InstallerCustomActions
             processInfo.Arguments = string.Format(@"-s {0}/ROOT/{1}", targetSite, targetVDir);
             processInfo.CreateNoWindow = true;
             processInfo.UseShellExecute = false;
-            // The process is not waited on, so later steps can run before the registration has
-            // finished.
-            Process.Start(processInfo);
+            // The registration is waited on, so the later steps run after it has finished.
+            using (Process process = Process.Start(processInfo))
+            {
+                process.WaitForExit();
+            }
         }
 
         private void AssignApplicationPool(string targetSite, string targetVDir, string appPool)
         {
             try
             {
-                string adPath = String.Format( "IIS://{0}/W3SVC/1/ROOT/{1}", targetSite, targetVDir);
+                string adPath = String.Format( "IIS://{0}/ROOT/{1}", targetSite, targetVDir);
                 DirectoryEntry getObject = new DirectoryEntry(adPath);
 
                 getObject.Properties["AppPoolId"].Value = appPool;
@@ -271,6 +273,7 @@ namespace InstallerCustomActions
             }
             catch (Exception e) 
             { 
+                MessageBox.Show(e.Message);
             }
         }
 
@@ -306,8 +309,7 @@ namespace InstallerCustomActions
             // TargetDir must equal the site root, then a backslash, then the virtual directory and
             // a trailing backslash, compared case-insensitively. For example, root
             // "C:\inetpub\wwwroot" and vdir "VAPortal" match only "C:\inetpub\wwwroot\VAPortal\".
-            // A TargetDir shorter than the root makes Substring throw.
-            if ((string.Compare( indexPath , TargetDir.Substring(0, indexPath.Length) , true ) != 0) || string.Compare( "\\" + TargetVDir + "\\", TargetDir.Substring(indexPath.Length) , true ) != 0)
+            if (string.Compare( indexPath + "\\" + TargetVDir + "\\", TargetDir , true ) != 0)
             {
                 MessageBox.Show("Could not create Start Menu links", "Installer");
                 succeed = false;
@@ -363,19 +365,16 @@ namespace InstallerCustomActions
             //Install GhostScript PDF Writer
             string VAPortalPDFDir = Path.Combine(sourceDir, "VAPortalPDF");
             
-            // The package is copied to the root of the drive that holds the install folder, and
-            // the script runs from that copy.
-            string driveRoot = Directory.GetDirectoryRoot(targetDir);            
-
             string installPdfWriterFile = VAPortalPDFDir + "\\gs\\bin\\installPDFWriter.cmd";
 
             if (Directory.Exists(VAPortalPDFDir) && File.Exists(installPdfWriterFile))
             {
                 try
                 {
-                    CopyDirectory(VAPortalPDFDir, Path.Combine( driveRoot, "VAPortalPDF"));
+                    // The package is copied into the install folder, and the script runs from that copy.
+                    CopyDirectory(VAPortalPDFDir, Path.Combine( targetDir, "VAPortalPDF"));
 
-                    installPdfWriterFile = Path.Combine(driveRoot, "VAPortalPDF\\gs\\bin\\installPDFWriter.cmd");
+                    installPdfWriterFile = Path.Combine(targetDir, "VAPortalPDF\\gs\\bin\\installPDFWriter.cmd");
                     
                     InstallPDFWriter(installPdfWriterFile);
                     
