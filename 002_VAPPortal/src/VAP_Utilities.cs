@@ -85,7 +85,7 @@ namespace VAP_Portal
             
             foreach (string ldap_fqn in all_domains)
             {
-                if (ldap_fqn.EndsWith(NetBIOSName))
+                if (ldap_fqn.EndsWith("|" + NetBIOSName))
                 {
                     theDomain = ldap_fqn;
                     break;
@@ -121,7 +121,7 @@ namespace VAP_Portal
 
             foreach (string ldap_fqn in all_domains)
             {
-                if (ldap_fqn.EndsWith(NetBIOSName))
+                if (ldap_fqn.EndsWith("|" + NetBIOSName))
                 {
                     theDomain = ldap_fqn;
                     break;
@@ -249,6 +249,7 @@ namespace VAP_Portal
                     {
                         tempWindowsIdentity = new WindowsIdentity(admin_token_duplicate);
                         impersonationContext = tempWindowsIdentity.Impersonate();
+                        tempWindowsIdentity.Dispose();
                         if (impersonationContext != null)
                         {
                             // Both token handles are closed on every path: here on success, and
@@ -506,6 +507,9 @@ namespace VAP_Portal
 
                 ldapServers.Add(dnsroot + "|" + GetDomainController(dnsroot) + "|" + nametobe);
             }
+            results.Dispose();
+            deSearch.Dispose();
+            parentDE.Dispose();
             return ldapServers;
         }
 
@@ -648,7 +652,7 @@ namespace VAP_Portal
                 {
                     for (int i = 0; i < totalentries; i++)
                     {
-                        pStruct = new System.IntPtr((int)bufPtr + (i * nStructSize));
+                        pStruct = new System.IntPtr(bufPtr.ToInt64() + (long)i * nStructSize);
 
                         _SERVER_INFO_100 svrInfo = (_SERVER_INFO_100)Marshal.PtrToStructure(pStruct, typeof(_SERVER_INFO_100));
 
@@ -660,6 +664,11 @@ namespace VAP_Portal
             catch (System.Exception ex)
             {
                 Console.WriteLine(ex.Message);
+            }
+            finally
+            {
+                if (bufPtr != IntPtr.Zero)
+                    NetApiBufferFree(bufPtr);
             }
 
             return siteList;
@@ -694,7 +703,7 @@ namespace VAP_Portal
         //http://msdn.microsoft.com/en-us/library/kta8k5h9(v=vs.80).aspx
 
         [DllImport("winspool.drv", CharSet = CharSet.Auto, SetLastError = true)]
-        private static extern long SetDefaultPrinter(string pszPrinter);
+        private static extern int SetDefaultPrinter(string pszPrinter);
 
         public static string GetDefaultPrinterName()
         {

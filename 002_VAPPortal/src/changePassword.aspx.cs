@@ -76,7 +76,7 @@ namespace VAP_Portal
                 finally
                 {
                     ticket = null;
-                    domainCollection.Clear();
+                    domainCollection = null;
                 }
 
             }//enf of new password is not empty
@@ -144,8 +144,8 @@ namespace VAP_Portal
                 {
                     if (directoryEntry != null)
                         directoryEntry.Close();
+                    vu.undoImpersonation();
                 }
-                vu.undoImpersonation();
             }
             else
             {
