@@ -75,7 +75,7 @@ namespace VAP_Portal
                 finally
                 {
                     ticket = null;
-                    domainCollection.Clear();
+                    domainCollection = null;
                 }
 
             }//enf of new password is not empty
@@ -143,8 +143,8 @@ namespace VAP_Portal
                 {
                     if (directoryEntry != null)
                         directoryEntry.Close();
+                    vu.undoImpersonation();
                 }
-                vu.undoImpersonation();
             }
             else
             {
