@@ -77,7 +77,7 @@ namespace VAP_Portal
                 plainTextPassword = "";
             }
 
-            roles = data.Substring(ndx + 1, data.LastIndexOf('|') - ndx - 1);
+            roles = data.Substring(ndx + 1, Math.Max(data.LastIndexOf('|') - ndx - 1, 0));
         }
     }
 }
