@@ -25,8 +25,11 @@ namespace VAP_Portal
         public static String GetFiles(String currentFolder)
         {
             StringBuilder sBuilder = new StringBuilder();
+            String rootFolder = Path.GetFullPath(System.Configuration.ConfigurationManager.AppSettings["BrowseFilesFolder"] ?? "C:\\Program Files").TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             if(String.IsNullOrEmpty(currentFolder))
                 currentFolder="C:\\Program Files\\WinRar";
+            if (!(Path.GetFullPath(currentFolder) + Path.DirectorySeparatorChar).StartsWith(rootFolder, StringComparison.OrdinalIgnoreCase))
+                throw new UnauthorizedAccessException("Only the folders in " + rootFolder + " are listed.");
             
             String[] entries = Directory.GetDirectories(currentFolder);
             foreach (string dirName in entries)
