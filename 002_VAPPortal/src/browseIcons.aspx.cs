@@ -99,7 +99,7 @@ namespace VAP_Portal
                     }
                     else if (iconIndex >= iconNum)
                     {
-                        iconIndex = iconNum - MaxIcons_Per_Call;
+                        iconIndex = Math.Max(0, iconNum - MaxIcons_Per_Call);
                     }
                 }
                 IntPtr[] hIcons;
@@ -113,7 +113,7 @@ namespace VAP_Portal
                     hIcons = new IntPtr[MaxIcons_Per_Call];
                     hIcons = VAP_Utilities.getIcons(filePath, iconIndex, MaxIcons_Per_Call, 32);
                 }
-                log.Debug("hIcons count: " + hIcons.Length);
+                log.Debug("hIcons count: " + (hIcons == null ? 0 : hIcons.Length));
                 if (hIcons != null && hIcons.Length >= 1)
                 {
                     String rootPhysicalPath = Request.PhysicalApplicationPath;
@@ -126,11 +126,14 @@ namespace VAP_Portal
                         {
                             break;
                         }
-                        Icon currentIcon = Icon.FromHandle(hIcons[i]);
-                        icons[i] = rootUrl + "icons/icon_" + i + ".ico";
-                        FileStream fs = new FileStream(rootPhysicalPath + "icons\\icon_" + i + ".ico", FileMode.OpenOrCreate);
-                        currentIcon.Save(fs);
-                        fs.Close();
+                        using (Icon currentIcon = Icon.FromHandle(hIcons[i]))
+                        {
+                            icons[i] = rootUrl + "icons/icon_" + Session.SessionID + "_" + i + ".ico";
+                            using (FileStream fs = new FileStream(rootPhysicalPath + "icons\\icon_" + Session.SessionID + "_" + i + ".ico", FileMode.Create))
+                            {
+                                currentIcon.Save(fs);
+                            }
+                        }
                     }
                 }
             }

@@ -141,7 +141,7 @@ namespace VAP_Portal
                         iconIndex = 0;
 
                     if (iconIndex >= iconNum)
-                        iconIndex = iconNum - MaxIcons_Per_Call;
+                        iconIndex = Math.Max(0, iconNum - MaxIcons_Per_Call);
                 }
 
 
@@ -160,7 +160,7 @@ namespace VAP_Portal
 
 
 
-                log.Debug("hIcons count: " + hIcons.Length + ", index: " + iconIndex);
+                log.Debug("hIcons count: " + (hIcons == null ? 0 : hIcons.Length) + ", index: " + iconIndex);
 
                 
                 if (hIcons != null && hIcons.Length >= 1)
@@ -175,12 +175,13 @@ namespace VAP_Portal
                         if (hIcons[i] == IntPtr.Zero)
                             return;
 
-                        Icon icon = Icon.FromHandle(hIcons[i]);
-                        icons[i] = rootURL + "icons/icon_" + i + ".ico";
+                        using (Icon icon = Icon.FromHandle(hIcons[i]))
+                        {
+                            icons[i] = rootURL + "icons/icon_" + Session.SessionID + "_" + i + ".ico";
 
-                        FileStream fs = new FileStream(rootPath + "icons\\icon_" + i + ".ico", FileMode.OpenOrCreate);                   
-                        icon.Save(fs);
-                        fs.Close();
+                            using (FileStream fs = new FileStream(rootPath + "icons\\icon_" + Session.SessionID + "_" + i + ".ico", FileMode.Create))
+                                icon.Save(fs);
+                        }
 
                     }
                 }
