@@ -43,7 +43,7 @@ namespace VAP_Portal
                     }
 
                     txtMesg = "Your file has already been uploaded to the server. The download URL is <br>";
-                    txtMesg += VAP_Utilities.getRootURL(Request) + "/tmp/" + srcFile;
+                    txtMesg += VAP_Utilities.getRootURL(Request) + "tmp/" + srcFile;
 
                 }
          
