@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
 namespace PortalTests
@@ -38,6 +39,9 @@ namespace PortalTests
             return exe;
         }
 
+        // The file in the site's icons folder of the page's icon n.
+        private string IconFile(string page, int n) => Path.Combine(portal.Site, "icons", Regex.Match(page, "/icons/(icon_(?:\\w+_)?" + n + "\\.ico)\"").Groups[1].Value);
+
         [Fact]
         public void UploadedFilesAreServedFromTheirUrls()
         {
@@ -49,7 +53,7 @@ namespace PortalTests
                 File.WriteAllText(Path.Combine(dir, name), "content of " + name);
                 string page = Upload(browser, "fileUpload.aspx", Path.Combine(dir, name), "filePath", name, "btnUpload", "upload");
                 string url = Regex.Match(page, "The download URL is <br>(\\S+)</p>").Groups[1].Value;
-                Assert.EndsWith("/tmp/" + name, url);
+                Assert.Equal(Portal.Url("tmp/" + name), url);
                 Assert.Equal("content of " + name, Browser.Text(browser.Send(new HttpRequestMessage(HttpMethod.Get, url))));
             }
         }
@@ -61,13 +65,16 @@ namespace PortalTests
             string page = Upload(browser, "iconProcessor.aspx", Path.Combine(Data, "multi.ico"), "filePath", "", "iconSize", "32", "iconNum", "", "iconIndex", "0", "myAction", "NewFile");
             Assert.Contains("Icons was created successfully.", page);
             Assert.Contains("3 icons, from 0", page);
-            Assert.Contains("/icons/icon_2.ico", page);
-            Assert.Equal(new byte[] { 0, 0, 1, 0 }, File.ReadAllBytes(Path.Combine(portal.Site, "icons", "icon_2.ico")).Take(4));
+            Assert.Equal(new byte[] { 0, 0, 1, 0 }, File.ReadAllBytes(IconFile(page, 2)).Take(4));
             Assert.Contains("3 icons, from 0", Browser.Text(browser.Post("iconProcessor.aspx", "filePath", "multi.ico", "iconSize", "16", "iconNum", "", "iconIndex", "0", "myAction", "NewFile")));
 
             page = Upload(browser, "iconProcessor.aspx", Program("win32icon", "multi.ico"), "filePath", "", "iconSize", "48", "iconNum", "", "iconIndex", "0", "myAction", "NewFile");
             Assert.Contains("1 icons, from 0", page);
-            Assert.Equal(48, File.ReadAllBytes(Path.Combine(portal.Site, "icons", "icon_0.ico"))[6]);
+            Assert.Equal(48, File.ReadAllBytes(IconFile(page, 0))[6]);
+            // Another user's icons, made meanwhile, leave this user's files as they were.
+            Browser other = portal.SignedIn("TEST", "cidyu1", "CidPw1");
+            Assert.Contains("1 icons, from 0", Browser.Text(other.Post("iconProcessor.aspx", "filePath", "multi.exe", "iconSize", "16", "iconNum", "", "iconIndex", "0", "myAction", "NewFile")));
+            Assert.Equal(48, File.ReadAllBytes(IconFile(page, 0))[6]);
 
             string text = Path.Combine(Directory.CreateTempSubdirectory("vap-txt").FullName, "readme.txt");
             File.WriteAllText(text, "no icons here");
@@ -91,12 +98,12 @@ namespace PortalTests
             page = Browser.Text(browser.Post("browseIcons.aspx", "file_path", Shown(page, "name=\"file_path\" value=\"([^\"]*)\""), "myAction", "NewFile",
                 "file_list", Shown(page, "<option value=\"([^\"]*)\">icons.exe</option>")));
             Assert.Contains("25 icons, from 0", page);
-            Assert.Contains("/icons/icon_19.ico", page);
+            Assert.Matches("/icons/icon_(\\w+_)?19\\.ico\"", page);
             string many = Shown(page, "name=\"file_path\" value=\"([^\"]*)\"");
             page = Browser.Text(browser.Post("browseIcons.aspx", "file_path", many, "myAction", "Next", "iconNum", "25", "iconIndex", "0"));
             Assert.Contains("25 icons, from 20", page);
-            Assert.Contains("/icons/icon_4.ico", page);
-            Assert.DoesNotContain("/icons/icon_5.ico", page);
+            Assert.Matches("/icons/icon_(\\w+_)?4\\.ico\"", page);
+            Assert.DoesNotMatch("/icons/icon_(\\w+_)?5\\.ico\"", page);
             Assert.Contains("25 icons, from 0", Browser.Text(browser.Post("browseIcons.aspx", "file_path", many, "myAction", "Previous", "iconNum", "25", "iconIndex", "20")));
         }
 
@@ -105,11 +112,17 @@ namespace PortalTests
         {
             Browser browser = portal.SignedIn("TEST", "annaho", "AnnPw1");
             Assert.Contains("value=\"" + Data + "\"", Browser.Text(browser.Get("browseFiles.aspx?current_path=" + Data)));
-            HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, Portal.Url("GetFilesAndFolders.aspx/GetFiles"));
-            request.Content = new StringContent("{\"currentFolder\":\"" + Path.Combine(Portal.Top, "tests") + "\"}", Encoding.UTF8, "application/json");
-            string entries = Browser.Text(browser.Send(request));
+            string Files(string folder) => Browser.Text(browser.Send(new HttpRequestMessage(HttpMethod.Post, Portal.Url("GetFilesAndFolders.aspx/GetFiles"))
+                { Content = new StringContent("{\"currentFolder\":\"" + folder + "\"}", Encoding.UTF8, "application/json") }));
+            // The folder the browser keeps to is the setting BrowseFilesFolder; the application restarts when web.config changes.
+            string config = Path.Combine(portal.Site, "web.config"), tests = Path.Combine(Portal.Top, "tests"), entries = "";
+            if (!File.ReadAllText(config).Contains("BrowseFilesFolder"))
+                File.WriteAllText(config, File.ReadAllText(config).Replace("<appSettings>", "<appSettings><add key=\"BrowseFilesFolder\" value=\"" + tests + "\" />"));
+            for (int i = 0; i < 60 && !entries.Contains(Data + "|1"); i++, Thread.Sleep(500)) entries = Files(tests);
             Assert.Contains(Data + "|1", entries);
-            Assert.Contains(Path.Combine(Portal.Top, "tests", "FileTests.cs") + "|0", entries);
+            Assert.Contains(Path.Combine(tests, "FileTests.cs") + "|0", entries);
+            Assert.Contains(Path.Combine(Data, "multi.ico") + "|0", Files(Data));
+            Assert.DoesNotContain(tests + "|1", Files(Portal.Top));
         }
 
         [Fact]
