@@ -284,10 +284,14 @@ namespace System.DirectoryServices
             return Properties[propertyName].Value;
         }
 
+        // IsAccountLocked can only be set to false (unlock): only the server locks an account.
         public void InvokeSet(string propertyName, params object[] args)
         {
             if (propertyName.Equals("IsAccountLocked", StringComparison.OrdinalIgnoreCase))
-                Properties["lockoutTime"].Value = (bool)args[0] ? DateTime.Now.ToFileTime() : 0L;
+            {
+                if ((bool)args[0]) throw new DirectoryServicesCOMException("One or more input parameters are invalid");
+                Properties["lockoutTime"].Value = 0L;
+            }
             else
                 Properties[propertyName].Value = args[0];
         }

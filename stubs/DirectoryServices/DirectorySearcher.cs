@@ -1,6 +1,6 @@
 // Stand-in for System.DirectoryServices' DirectorySearcher over the directory file of
-// DirectoryStore.cs: LDAP filters with &, |, !, =, * wildcards and \XX escapes; a parenthesised
-// list with no operator takes the operator of the list around it.
+// DirectoryStore.cs: LDAP filters with &, |, !, =, * wildcards and \XX escapes; as a server does,
+// it refuses a parenthesised list with no operator and anything after the filter.
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -52,7 +52,10 @@ namespace System.DirectoryServices
                 {
                     Dictionary<string, List<object>> values = DirectoryStore.Visible(list, o);
                     int pos = 0;
-                    if (!Matches(filter, ref pos, values, '&')) continue;
+                    bool matches = Matches(filter, ref pos, values);
+                    SkipSpaces(filter, ref pos);
+                    if (pos < filter.Length) throw new ArgumentException("The (" + filter + ") search filter is invalid.");
+                    if (!matches) continue;
 
                     string path = SearchRoot.PathOf(o.Dn);
                     ResultPropertyCollection properties = new ResultPropertyCollection();
@@ -67,7 +70,7 @@ namespace System.DirectoryServices
         }
 
         // Reads one "(...)" at pos and says whether the object's values match it.
-        private static bool Matches(string filter, ref int pos, Dictionary<string, List<object>> values, char outer)
+        private static bool Matches(string filter, ref int pos, Dictionary<string, List<object>> values)
         {
             SkipSpaces(filter, ref pos);
             if (pos >= filter.Length || filter[pos] != '(') throw new ArgumentException("The (" + filter + ") search filter is invalid.");
@@ -75,14 +78,15 @@ namespace System.DirectoryServices
             SkipSpaces(filter, ref pos);
             char op = filter[pos];
             bool result;
-            if (op == '&' || op == '|' || op == '!' || op == '(')
+            if (op == '(') throw new ArgumentException("The (" + filter + ") search filter is invalid.");
+            if (op == '&' || op == '|' || op == '!')
             {
-                if (op != '(') pos++; else op = outer;
+                pos++;
                 List<bool> items = new List<bool>();
                 SkipSpaces(filter, ref pos);
                 while (pos < filter.Length && filter[pos] == '(')
                 {
-                    items.Add(Matches(filter, ref pos, values, op == '!' ? '&' : op));
+                    items.Add(Matches(filter, ref pos, values));
                     SkipSpaces(filter, ref pos);
                 }
                 result = op == '|' ? items.Any(b => b) : op == '!' ? !items.All(b => b) : items.All(b => b);
