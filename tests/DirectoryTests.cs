@@ -97,23 +97,31 @@ namespace PortalTests
             string Act(params string[] fields) => Regex.Match(Browser.Text(root.Post("ldapResults.aspx", fields)), "<p>([^<]*)</p>").Groups[1].Value;
             string Search(string name) => Cells(Browser.Text(root.Post("ldapResults.aspx", "txtDomain", "TEST", "txtName", name)));
             string dn = "CN=Eva Ng,CN=Users,DC=test,DC=local", moved = "CN=Eva Ng,OU=Staff,DC=test,DC=local";
+            // Only the server locks an account (after failed sign-ins): its lockoutTime is set in the file.
+            void Lock() => File.WriteAllText(portal.Data("directory.txt"),
+                File.ReadAllText(portal.Data("directory.txt")).Replace("dn: " + moved + "\n", "dn: " + moved + "\nlockoutTime: 1\n"));
 
             Assert.Equal("The action (create user) is successful!", Act("myAction", "create user", "ldapPath", "CN=Users,DC=test,DC=local",
                 "sAMAccountName", "evang", "password", "EvaPw1", "givenName", "Eva", "sn", "Ng", "displayName", "Eva Ng", "description", "new"));
             Assert.Equal(HttpStatusCode.Found, portal.NewBrowser().SignIn("TEST", "evang", "EvaPw1").StatusCode);
             Act("myAction", "add to group", "distinguishedName", dn, "newGroup", "Buyers");
+            Assert.Equal("The group (Nobodies) does not exist.", Act("myAction", "add to group", "distinguishedName", dn, "newGroup", "Nobodies"));
             Act("myAction", "move user", "distinguishedName_2", dn, "newLocation", "Staff");
             Assert.EndsWith("Buyers|" + moved, Search("evang"));
             Act("myAction", "remove from group", "distinguishedName_1", moved, "groupToRemove", "Buyers");
+            Assert.Equal("The group (Nobodies) does not exist.", Act("myAction", "remove from group", "distinguishedName_1", moved, "groupToRemove", "Nobodies"));
             Assert.EndsWith("||" + moved, Search("evang"));
 
             Act("myAction", "disable user", "user_1", moved);
             Assert.Contains("disabled", Browser.Text(portal.NewBrowser().SignIn("TEST", "evang", "EvaPw1")));
             Act("myAction", "enable user", "user_1", moved);
-            Act("myAction", "lock user", "user_1", moved);
+            Assert.NotEqual("The action (lock user) is successful!", Act("myAction", "lock user", "user_1", moved));
+            Lock();
             Assert.StartsWith("evang|", Cells(Browser.Text(root.Post("ldapResults.aspx", "txtDomain", "TEST", "txtName", "evang", "isLockout", "on"))));
             Assert.Contains("locked out", Browser.Text(portal.NewBrowser().SignIn("TEST", "evang", "EvaPw1")));
             Act("myAction", "unlock user", "user_1", moved);
+            Assert.Equal(HttpStatusCode.Found, portal.NewBrowser().SignIn("TEST", "evang", "EvaPw1").StatusCode);
+            Lock();
             Act("myAction", "change password", "user_1", moved, "newPassword", "EvaPw2");
             Assert.Equal(HttpStatusCode.Found, portal.NewBrowser().SignIn("TEST", "evang", "EvaPw2").StatusCode);
             Act("myAction", "rename", "user_1", moved, "cn_new", "Eva Ng-Lee");
@@ -132,6 +140,9 @@ namespace PortalTests
             Assert.StartsWith("ben|Ben Ma|Ben|Ma|CN=Ben Ma,CN=Users,DC=test,DC=local|Disable",
                 Cells(Browser.Text(root.Post("browse_users.aspx", "txtDomain", "TEST", "txtName", "Be", "comparator", "start"))));
             Assert.Equal("", Cells(Browser.Text(root.Post("browse_users.aspx", "txtDomain", "TEST", "txtName", "Zed", "comparator", "contain"))));
+            Assert.Contains("<p></p>", Browser.Text(root.Post("browse_users.aspx", "txtDomain", "TEST", "txtName", "Ho (Staff)", "comparator", "contain")));
+            Assert.Equal("danko|Dan Ko|||CN=Dan Ko,CN=Users,DC=test,DC=local|Active",
+                Cells(Browser.Text(root.Post("browse_users.aspx", "txtDomain", "TEST", "txtName", "Ko", "comparator", "contain"))));
             Assert.StartsWith("lclchief|Local Chief|||Local Chief|Active",
                 Cells(Browser.Text(root.Post("browse_users.aspx", "txtDomain", Host, "txtName", "local", "comparator", "start"))));
             Assert.Equal("", Cells(Browser.Text(root.Post("browse_users.aspx", "txtDomain", Host, "txtName", "zed", "comparator", "start"))));
@@ -144,6 +155,7 @@ namespace PortalTests
             Assert.Contains("The user(s) (nobody) not found in the domain TEST",
                 Browser.Text(root.Post("browse_users_groups.aspx", "txtDomain", "TEST", "txtUser", "annaho;nobody")));
             Assert.Contains("group|Buyers|", Cells(Browser.Text(root.Post("browse_users_groups.aspx", "txtDomain", "TEST", "txtName", "Buy", "comparator", "start", "btnFindNow", "Find"))));
+            Assert.Contains("<p></p>", Browser.Text(root.Post("browse_users_groups.aspx", "txtDomain", "TEST", "txtName", "Buyers (EU)", "comparator", "start", "btnFindNow", "Find")));
             Assert.Contains("The user(s) (ghost) not found in the domain " + Host,
                 Browser.Text(root.Post("browse_users_groups.aspx", "txtDomain", Host, "txtUser", "kidlinjr;ghost")));
             Assert.Contains("User|Local Chief|lclchief", Cells(Browser.Text(root.Post("browse_users_groups.aspx", "txtDomain", Host, "txtName", "loc", "comparator", "start", "btnFindNow", "Find"))));

@@ -66,6 +66,7 @@ namespace VAP_Portal
                 SearchResultCollection results = search.FindAll();
                 foreach (SearchResult sr in results)
                 {
+                    if (objSearchResult != null) objSearchResult.Close();
                     objSearchResult = (DirectoryEntry)sr.GetDirectoryEntry();
                     oneData = new LDAPData();
                     foreach (string propertyname in objSearchResult.Properties.PropertyNames)
@@ -94,6 +95,7 @@ namespace VAP_Portal
                                                 arQryResults.Add(oneData);
                                             }
                 }
+                results.Dispose();
             }
             catch (Exception ex)
             {
@@ -161,7 +163,9 @@ namespace VAP_Portal
                             arResults.Add(oneData);
                         }
                     }
+                    child.Close();
                 }
+                de.Close();
             }
             catch (Exception ex)
             {
@@ -183,7 +187,7 @@ namespace VAP_Portal
                     switch (fieldName)
                     {
                         case "txtName":
-                            ldapFilter.Append("(|((displayName=*" + fieldValue + "*)(sAMAccountName=*" + fieldValue + "*)(givenName=*" + fieldValue + "*)(sn=*" + fieldValue + "*)))");
+                            ldapFilter.Append("(|(displayName=*" + fieldValue + "*)(sAMAccountName=*" + fieldValue + "*)(givenName=*" + fieldValue + "*)(sn=*" + fieldValue + "*))");
                             break;
                         case "txtTitle":
                             ldapFilter.Append("(title=*" + fieldValue + "*)");
@@ -208,7 +212,7 @@ namespace VAP_Portal
             return fieldValue;
         }
 
-        private static string EscapeLdapFilterValue(string value)
+        internal static string EscapeLdapFilterValue(string value)
         {
             if (string.IsNullOrEmpty(value))
                 return value;
@@ -390,6 +394,7 @@ namespace VAP_Portal
                 DirectoryEntry oDE = new DirectoryEntry("LDAP://" + userDn);
                 oDE.Invoke("SetPassword", new object[] { password });
                 oDE.Properties["LockOutTime"].Value = 0; //Unlock 
+                oDE.CommitChanges();
                 oDE.Close();
             }
             else
@@ -436,6 +441,10 @@ namespace VAP_Portal
                 else
                     strMesg = "The group (" + groupName + ") does not exist.";
             }
+            catch (NullReferenceException)
+            {
+                strMesg = "The group (" + groupName + ") does not exist.";
+            }
             catch (System.DirectoryServices.DirectoryServicesCOMException ex)
             {
                 strMesg = ex.Message;
@@ -460,6 +469,10 @@ namespace VAP_Portal
                 }
                 else
                     strMesg = "The group (" + groupName + ") does not exist.";
+            }
+            catch (NullReferenceException)
+            {
+                strMesg = "The group (" + groupName + ") does not exist.";
             }
             catch (System.DirectoryServices.DirectoryServicesCOMException ex)
             {
@@ -730,6 +743,8 @@ namespace VAP_Portal
             SearchResult obSearchResult = obSearcher.FindOne();
             if (obSearchResult == null)
             {
+                obEntryOfDomain.Dispose();
+                obSearcher.Dispose();
                 throw new NullReferenceException("Unable to find an object to match the name (" + objectName + ") in the " + LdapDomain + " domain");
             }
             DirectoryEntry obSearchEntry = obSearchResult.GetDirectoryEntry();

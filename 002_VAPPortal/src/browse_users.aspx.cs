@@ -58,15 +58,16 @@ namespace VAP_Portal
             {
                 Object obj = entry.NativeObject;
                 DirectorySearcher search = new DirectorySearcher(entry);
+                strName = LDAPUtils.EscapeLdapFilterValue(strName);
 
                 if (strName == "")
                     search.Filter = @"(&(objectClass=user)(displayname=*)(givenname=*)(sn=*))";
                 else if (comparator.Equals("is"))
-                    search.Filter = @"(&((objectClass=user)(|((cn=" + strName + @")(displayname=" + strName + @")(givenname=" + strName + @")(sn=" + strName + @") )  )))";
+                    search.Filter = @"(&(objectClass=user)(|(cn=" + strName + @")(displayname=" + strName + @")(givenname=" + strName + @")(sn=" + strName + @")))";
                 else if (comparator.Equals("start"))
-                    search.Filter = @"(&((objectClass=user)(|((cn=" + strName + @"*)(displayname=" + strName + @"*)(givenname=" + strName + @"*)(sn=" + strName + @"*) )  )))";
+                    search.Filter = @"(&(objectClass=user)(|(cn=" + strName + @"*)(displayname=" + strName + @"*)(givenname=" + strName + @"*)(sn=" + strName + @"*)))";
                 else
-                    search.Filter = @"(&((objectClass=user)(|((cn=*" + strName + @"*)(displayname=*" + strName + @"*)(givenname=*" + strName + @"*)(sn=*" + strName + @"*) )  )))";
+                    search.Filter = @"(&(objectClass=user)(|(cn=*" + strName + @"*)(displayname=*" + strName + @"*)(givenname=*" + strName + @"*)(sn=*" + strName + @"*)))";
 
                 search.PropertiesToLoad.Add("sAMAccountName");
                 search.PropertiesToLoad.Add("cn");
@@ -89,9 +90,9 @@ namespace VAP_Portal
 
                     retValue.Add(
                          de.Properties["sAMAccountName"][0] + "|" +
-                         de.Properties["displayname"][0] + "|" +
-                         de.Properties["givenname"][0] + "|" +
-                         de.Properties["sn"][0] + "|" +
+                         de.Properties["displayname"].Value + "|" +
+                         de.Properties["givenname"].Value + "|" +
+                         de.Properties["sn"].Value + "|" +
                          de.Path.Substring(de.Path.LastIndexOf('/') + 1) + "|" + s);
 
                     de.Close();

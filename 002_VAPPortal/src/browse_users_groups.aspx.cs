@@ -80,7 +80,7 @@ namespace VAP_Portal
             {
                 Object obj = entry.NativeObject;
                 DirectorySearcher search = new DirectorySearcher(entry);
-                search.Filter = @"(SAMAccountName=" + user + ")";
+                search.Filter = @"(SAMAccountName=" + LDAPUtils.EscapeLdapFilterValue(user) + ")";
                 search.PropertiesToLoad.Add("cn");
                 SearchResult searchResult = search.FindOne();
                 if (searchResult != null) retValue = true;
@@ -107,8 +107,10 @@ namespace VAP_Portal
             {
 
                 if (DirectoryEntry.Exists(ldapConnectString + @"/" + user + @",user"))
+                {
                     retValue = true;
                     strMesg = "The user (" + user + ") found in the domain " + domain;
+                }
             }
             catch (Exception ex)
             {
@@ -142,9 +144,9 @@ namespace VAP_Portal
                 if (strName == "")
                     search.Filter = @"(|(objectClass=group)(objectClass=user))";
                 else if (comparator.Equals("is"))
-                    search.Filter = @"( &(|(objectClass=group)(objectClass=user))(cn=" + strName + @"))";
+                    search.Filter = @"( &(|(objectClass=group)(objectClass=user))(cn=" + LDAPUtils.EscapeLdapFilterValue(strName) + @"))";
                 else
-                    search.Filter = @"( &(|(objectClass=group)(objectClass=user))(cn=" + strName + @"*))";
+                    search.Filter = @"( &(|(objectClass=group)(objectClass=user))(cn=" + LDAPUtils.EscapeLdapFilterValue(strName) + @"*))";
                 search.PropertiesToLoad.Add("SAMAccountName");
 
                 search.SearchScope = SearchScope.Subtree;
