@@ -165,7 +165,8 @@ namespace PortalTests
         public void PasswordChangeRenewsTheTicketAndTheNewPasswordSignsIn()
         {
             Browser cid = portal.SignedIn("TEST", "cidyu1", "CidPw1");
-            Assert.Contains("has been changed", Browser.Text(cid.Post("changePassword.aspx", "newPassword", "CidPw2")));
+            Assert.Equal(HttpStatusCode.OK, cid.Get("account.aspx").StatusCode);
+            Assert.Contains("has been changed", Browser.Text(cid.Post("changePassword.aspx", "newPassword", "CidPä2")));
             Assert.Contains("has been changed", Browser.Text(cid.Post("changePassword.aspx", "newPassword", "CidPw3")));
             Assert.Contains("users container: CN=Users,DC=test,DC=local", Browser.Text(portal.SignedIn("TEST", "root", "RootPw1").Post("ldapResults.aspx", "txtDomain", "TEST")));
             Assert.Equal(HttpStatusCode.Found, portal.NewBrowser().SignIn("TEST", "cidyu1", "CidPw3").StatusCode);

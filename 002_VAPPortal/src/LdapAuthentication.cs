@@ -31,7 +31,7 @@ namespace VAP_Portal
                 Object obj = _entry.NativeObject;
 
                 DirectorySearcher search = new DirectorySearcher(_entry);
-                search.Filter = "(SAMAccountName=" + username + ")";
+                search.Filter = "(SAMAccountName=" + LDAPUtils.EscapeLdapFilterValue(username) + ")";
                 search.PropertiesToLoad.Add("displayName");
                 search.PropertiesToLoad.Add("memberOf");
                 SearchResult result = search.FindOne();

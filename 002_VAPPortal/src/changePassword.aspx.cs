@@ -90,7 +90,7 @@ namespace VAP_Portal
                 Object nativeObj = directoryEntry.NativeObject; // forces a bind with the given credentials
 
                 DirectorySearcher SeachObj = new DirectorySearcher(directoryEntry);
-                SeachObj.Filter = "(SAMAccountName=" + User.Identity.Name + ")";
+                SeachObj.Filter = "(SAMAccountName=" + LDAPUtils.EscapeLdapFilterValue(User.Identity.Name) + ")";
                 SeachObj.PropertiesToLoad.Add("cn");
                 SearchResult result = SeachObj.FindOne();
                 if (result == null)
