@@ -54,6 +54,8 @@ namespace PortalTests
             Browser admin = portal.SignedIn("TEST", "root", "RootPw1");
             string id = Regex.Match(Browser.Text(admin.Get("ReadTSWebApps.aspx")), "<td>(\\d+)</td><td>gamma</td>").Groups[1].Value;
             Assert.Contains("value=\"C:\\Apps\\gamma.exe\" disabled", Browser.Text(admin.Post("TSAppEdit.aspx", "to_do", "View", "prog_id", id)));
+            string host = Regex.Match(Browser.Text(admin.Get("TSAppEdit.aspx")), "name=\"Host_name\" value=\"([^\"]*)\"").Groups[1].Value;
+            Assert.False(IPAddress.IsLoopback(IPAddress.Parse(host)), host);
 
             Directory.CreateDirectory(Path.Combine(portal.Site, "icons"));
             File.WriteAllText(Path.Combine(portal.Site, "icons", "icon_3.ico"), "icon");
@@ -67,8 +69,18 @@ namespace PortalTests
             Save(admin, id, "gamma", @"C:\Apps\gamma2.exe", "FILE", @"TEST\Domain Admins");
             Assert.Contains("value=\"TEST\\Domain Admins\"", Browser.Text(admin.Post("TSAppEdit.aspx", "to_do", "View", "prog_id", id)));
 
+            // An icon outside the icon folders is kept where it is; group names are compared whole.
+            File.WriteAllText(Path.Combine(portal.Site, "images", "icon_4.ico"), "icon");
+            Save(admin, id, "gamma", @"C:\Apps\gamma3.exe", "FILE", @"TEST\Buyers Leads", portal.Site + @"/images\icon_4.ico");
+            Assert.False(File.Exists(Path.Combine(portal.Site, "images", "gamma3.ico")));
+            Save(admin, id, "gamma", @"C:\Apps\gamma3.exe", "FILE", @"TEST\Buyers Leads;TEST\Buyers");
+            Assert.Contains("value=\"TEST\\Buyers Leads;TEST\\Buyers\"", Browser.Text(admin.Post("TSAppEdit.aspx", "to_do", "View", "prog_id", id)));
+            Save(admin, id, "gamma", @"C:\Apps\gamma3.exe", "FILE", @"TEST\Buyers Leads");
+            Assert.Contains("value=\"TEST\\Buyers Leads\"", Browser.Text(admin.Post("TSAppEdit.aspx", "to_do", "View", "prog_id", id)));
+
             string newId = Save(admin, "0", "delta", @"C:\Apps\delta.exe", "FILE", "");
             Assert.NotEqual(id, newId);
+            Assert.Equal(newId, Save(admin, "0", "delta", @"C:\Apps\delta.exe", "FILE", ""));
             Assert.Contains(@"delta|delta app|C:\Apps\delta.exe", Rows(Browser.Text(admin.Get("ReadTSWebApps.aspx"))));
             Assert.True(File.Exists(Registry + "delta/values.xml"));
             Assert.Contains("root|delta|Modified", Rows(Browser.Text(admin.Get("usageData.aspx"))));
@@ -77,9 +89,15 @@ namespace PortalTests
         [Fact]
         public void UsersInDifferentGroupsSeeDifferentFolders()
         {
+            File.AppendAllText(portal.Data("directory.txt"), "\ndn: CN=Hyper-V Administrators,CN=Users,DC=test,DC=local\nobjectClass: group\n" +
+                "sAMAccountName: Hyper-V Administrators\nmember: CN=Dan Ko,CN=Users,DC=test,DC=local\n");
             Browser admin = portal.SignedIn("TEST", "root", "RootPw1");
             Save(admin, "0", "BuyersFolder", "", "FOLDER", @"TEST\Buyers");
             Save(admin, "0", "ClerkFolder", "", "FOLDER", @"TEST\Clerks");
+            Save(admin, "0", "LeadsFolder", "", "FOLDER", @"TEST\Buyers Leads");
+            // A folder row with no host and no icon path, open to everyone.
+            Portal.Run("sqlite3", $"\"{portal.Data("vaportal.mdb")}\" \"INSERT INTO programs (Prog_name,Name,ShowInTSWA,Prog_type) VALUES ('OpenFolder','Open',1,'FOLDER')\"");
+            Assert.Contains("OpenFolder", Rows(Browser.Text(admin.Get("ReadTSWebApps.aspx"))));
             Browser ann = portal.NewBrowser();
             ann.SignIn("TEST", "annaho", "AnnPw1");
             Browser dan = portal.NewBrowser();
@@ -88,6 +106,8 @@ namespace PortalTests
             string annSees = Rows(Browser.Text(ann.Get("browse_apps.aspx"))), danSees = Rows(Browser.Text(dan.Get("browse_apps.aspx")));
             Assert.Contains("BuyersFolder", annSees);
             Assert.DoesNotContain("ClerkFolder", annSees);
+            Assert.DoesNotContain("LeadsFolder", annSees);
+            Assert.Contains("OpenFolder", annSees);
             Assert.Contains("ClerkFolder", danSees);
             Assert.DoesNotContain("BuyersFolder", danSees);
             Assert.Contains("ClerkFolder", Rows(Browser.Text(admin.Get("browse_apps.aspx"))));

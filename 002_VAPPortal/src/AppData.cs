@@ -29,7 +29,7 @@ namespace VAP_Portal
             
             try
             {
-                this.Host = System.Net.Dns.GetHostAddresses("").GetValue(1).ToString();   
+                this.Host = Array.Find(System.Net.Dns.GetHostAddresses(""), a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && !System.Net.IPAddress.IsLoopback(a)).ToString();   
             }
             catch (Exception)
             {

@@ -45,7 +45,8 @@ namespace VAP_Portal
 
                 OleDbCommand oleDbCmd;
 
-                if (roles.Contains("Administrators") || roles.Contains("Domain Admins"))
+                String[] roleNames = roles.Trim('"').Split(new String[] { "\",\"" }, StringSplitOptions.None);
+                if (Array.IndexOf(roleNames, "Administrators") >= 0 || Array.IndexOf(roleNames, "Domain Admins") >= 0)
                 {
                     ans_sql = new StringBuilder("select p.Prog_name,p.Name,p.Path,p.IconPath,p.ShortPath,p.Parent_id,p.Prog_type,p.Prog_id,h.Host_name,h.Port,h.Gateway")
                         .Append(" FROM programs p LEFT JOIN hosts h ON (p.Host_id=h.Host_id) WHERE p.ShowInTSWA=1");
@@ -73,8 +74,8 @@ namespace VAP_Portal
 
                 while (dr.Read()){
 
-                    AppData app = new AppData(dr.GetString(0), dr.GetString(1), dr.GetString(2), dr.GetString(3), dr.GetString(4),
-                        dr.GetString(8), dr.GetString(9), dr.GetString(10));
+                    AppData app = new AppData(dr["Prog_name"] as String, dr["Name"] as String, dr["Path"] as String, dr["IconPath"] as String, dr["ShortPath"] as String,
+                        dr["Host_name"] as String, dr["Port"] as String, dr["Gateway"] as String);
 
                     app.Parent_id = dr.IsDBNull(5) ? 0 : dr.GetInt32(5);
                     app.Prog_type = dr.IsDBNull(6) ? app.Prog_type : dr.GetString(6);
@@ -180,7 +181,7 @@ namespace VAP_Portal
             String[] roles;
             String msg = "The application permissions have been saved.";
 
-            roles = permissions_new.Split(new char[]{';'});
+            roles = permissions_new.Split(new char[]{';'}, StringSplitOptions.RemoveEmptyEntries);
 
             using (OleDbConnection oleDBConn = new OleDbConnection(connectionString))
             {
@@ -190,7 +191,7 @@ namespace VAP_Portal
 
                     foreach(String role in roles)
                     {
-                        if (! permissions_old.Contains(role))
+                        if (Array.IndexOf(permissions_old.Split(';'), role) < 0)
                         {
                             String domain;
                             String roleName;
@@ -215,11 +216,11 @@ namespace VAP_Portal
                     }
 
                     domain_roles = permissions_old;
-                    roles = domain_roles.Split(new char[]{';'});
+                    roles = domain_roles.Split(new char[]{';'}, StringSplitOptions.RemoveEmptyEntries);
 
                     foreach(String role in roles)
                     {
-                        if (! permissions_new.Contains(role))
+                        if (Array.IndexOf(permissions_new.Split(';'), role) < 0)
                         {
                             String domain;
                             String roleName;

@@ -61,9 +61,9 @@ namespace VAP_Portal {
                     }
                 }
                 if (String.IsNullOrEmpty(TS_Host)) {
-                    // With no host known, this takes the second local address, so it needs at
-                    // least two, and resolves it to a DNS name.
-                    TS_Host= Dns.GetHostAddresses("").GetValue(1).ToString();
+                    // With no host known, this takes the first IPv4 local address that is not a
+                    // loopback one, and resolves it to a DNS name.
+                    TS_Host= Array.Find(Dns.GetHostAddresses(""), a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && !IPAddress.IsLoopback(a)).ToString();
                     TS_Host= Dns.GetHostEntry(TS_Host).HostName;
                 } else if (VAP_Utilities.IsIPAddress(TS_Host)) {
                     TS_Host= Dns.GetHostEntry(TS_Host).HostName;
@@ -122,9 +122,8 @@ namespace VAP_Portal {
                 }
                 myCommand.Dispose();
 
-// This reuses the variable for the child key, so the later Close applies to "Applications".
-hkml = hkml.OpenSubKey("Applications", false);
-                string[] hkAppSubKeys = hkml.GetSubKeyNames();
+                RegistryKey hkApps = hkml.OpenSubKey("Applications", false);
+                string[] hkAppSubKeys = hkApps.GetSubKeyNames();
                 foreach (string myApp in hkAppSubKeys) {
                     if (log.IsDebugEnabled) {
                         log.Debug("Read application settings: " + myApp);
@@ -132,10 +131,12 @@ hkml = hkml.OpenSubKey("Applications", false);
                     // If no host id is known, programs are attached to host 1.
                     saveAppToDB(myApp,myHost_id==null?"1":myHost_id.ToString());
                 }
+                hkApps.Close();
                 hkml.Close();
 
                 if (conn != null) {
                     conn.Close();
+                    conn = null;
                 }
             }
         }
@@ -216,10 +217,11 @@ hkml = hkml.OpenSubKey("Applications", false);
 
         public ArrayList getTSWebApps() {
             // The registry is read into the database only while the list is empty. Every call then
-            // appends all database rows to the same list.
+            // reads all database rows into the list afresh.
             if(myAppList==null || myAppList.Count==0) {
                 transfer();
             }
+            myAppList.Clear();
             AppData appData;
             using (OleDbConnection conn2 = new OleDbConnection(connStr)) {
                 conn2.Open();
@@ -231,20 +233,20 @@ hkml = hkml.OpenSubKey("Applications", false);
                 while (dr.Read()) {
                     appData = new AppData();
                     appData.Prog_id = dr.GetInt32(0);
-                    appData.Prog_name = dr.GetString(1);
-                    appData.Name = dr.GetString(2);
-                    appData.Path = dr.GetString(3);
-                    appData.IconPath = dr.GetString(4);
-                    appData.ShortPath = dr.GetString(5);
+                    appData.Prog_name = dr["Prog_name"] as string;
+                    appData.Name = dr["Name"] as string;
+                    appData.Path = dr["Path"] as string;
+                    appData.IconPath = dr["IconPath"] as string;
+                    appData.ShortPath = dr["ShortPath"] as string;
                     // ShowInTSWA is true only for a non-null value greater than zero.
                     appData.ShowInTSWA = (!dr.IsDBNull(6) && dr.GetInt16(6)>0 ? 1 : 0) == 1;
                     // A null Parent_id becomes 0.
                     appData.Parent_id = dr.IsDBNull(7) ? 0 : dr.GetInt32(7);
                     // A null Prog_type keeps the default set by AppData.
                     appData.Prog_type = (dr.IsDBNull(8) ? appData.Prog_type : dr.GetString(8));
-                    appData.Host = dr.GetString(9);
-                    appData.Port = dr.GetString(10);
-                    appData.Gateway = dr.GetString(11);
+                    appData.Host = dr["Host_name"] as string;
+                    appData.Port = dr["Port"] as string;
+                    appData.Gateway = dr["Gateway"] as string;
                     myAppList.Add(appData);
                 }
             }

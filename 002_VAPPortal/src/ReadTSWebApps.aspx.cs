@@ -53,7 +53,7 @@ namespace VAP_Portal
             {
                 DBUtils dbData = new DBUtils();
                 appPermissions = dbData.getAllPermissions();
-                Context.Application.Add("appPermissions", appPermissions);
+                Context.Application.Set("appPermissions", appPermissions);
             }
 
             SortedList adminSettings = (SortedList)Cache.Get("adminSettings");

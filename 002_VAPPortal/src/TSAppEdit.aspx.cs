@@ -38,9 +38,9 @@ namespace VAP_Portal
             {
                 DBUtils dbUtils = new DBUtils();
                 appList = dbUtils.getAppList("", "Administrators|Domain Admins", Request.PhysicalApplicationPath);
-                this.Context.Application.Add("appList", appList);
+                this.Context.Application.Set("appList", appList);
                 appPermission = dbUtils.getAllPermissions();
-                this.Context.Application.Add("appPermissions", appPermission);
+                this.Context.Application.Set("appPermissions", appPermission);
             }
 
             if (string.IsNullOrEmpty(Request.Form["to_do"]))
@@ -61,6 +61,7 @@ namespace VAP_Portal
                     dbPermissions.savePermissions(appData.Prog_id.ToString(), permissions, dbPermissions.getPermissions(appData.Prog_id.ToString()));
                     this.Context.Application.Set("appPermissions", dbPermissions.getAllPermissions());
 
+                    appList = new ArrayList(appList);
                     bool exist = false;
                     for (int i = 0; i < appList.Count; i++)
                     {
@@ -111,7 +112,7 @@ namespace VAP_Portal
                 host_id = Convert.ToInt32(hostCmd.ExecuteScalar());
 
                 StringBuilder hostBuilder;
-                if (host_id <= 1)
+                if (host_id <= 0)
                 {
                     hostBuilder = new StringBuilder("INSERT INTO hosts (Host_name,Port, Gateway) VALUES(@Host,@Port, @Gateway)");
                     hostCmd = new System.Data.OleDb.OleDbCommand(hostBuilder.ToString(), connection);
@@ -172,8 +173,8 @@ namespace VAP_Portal
                 hostCmd.Parameters.AddWithValue("@Host_id", host_id);
                 hostCmd.Parameters.AddWithValue("@Parent_id", Request.Form["Parent_id"]);
                 hostCmd.Parameters.AddWithValue("@Prog_type", Request.Form["Prog_type"]);
-                if (Request.Form["Prog_id"] != "0")
-                    hostCmd.Parameters.AddWithValue("@Prog_id", Request.Form["Prog_id"]);
+                if (appData.Prog_id != 0)
+                    hostCmd.Parameters.AddWithValue("@Prog_id", appData.Prog_id);
                 hostCmd.ExecuteNonQuery();
                 if (log.IsDebugEnabled) log.Debug("The SQL is " + hostBuilder.ToString());
 
@@ -320,12 +321,14 @@ namespace VAP_Portal
                         }
                         _hkApp.Close();
                     }
+                    _App.Close();
+                    isSave = 1;
                 }
                 catch (Exception e)
                 {
                     if (log.IsDebugEnabled) log.Debug(e.Message);
+                    isSave = 2;
                 }
-                isSave = 1;
                 _hklm.Close();
 
                 v.undoImpersonation();
@@ -350,7 +353,7 @@ namespace VAP_Portal
             {
                 string iconName = Request.Form["IconPath"].Substring(Request.Form["IconPath"].LastIndexOf('\\') + 1);           
                 string iconNameNew;
-                string iconPath = Request.Form["IconPath"].Substring(0, Request.Form["IconPath"].LastIndexOf('\\') + 1);
+                string iconPath = Path.GetDirectoryName(Path.GetFullPath(Request.Form["IconPath"].Replace('\\', Path.DirectorySeparatorChar)));
                 iconNameNew = Request.Form["Path"].Substring(Request.Form["Path"].LastIndexOfAny(new char[] { '\\', '/', ':' }) + 1);
                 if (iconNameNew.LastIndexOf('.') > 0)
                 {
@@ -358,9 +361,10 @@ namespace VAP_Portal
                 }
                 iconNameNew += ".ico";
 
-                if (!string.IsNullOrEmpty(iconName) && !iconName.ToUpper().Equals(iconNameNew.ToUpper()))
+                if (!string.IsNullOrEmpty(iconName) && !iconName.ToUpper().Equals(iconNameNew.ToUpper())
+                    && (iconPath.Equals(Server.MapPath("~/icons"), StringComparison.OrdinalIgnoreCase) || iconPath.Equals(Server.MapPath("~/tmp"), StringComparison.OrdinalIgnoreCase)))
                 {
-                    iconNameNew = iconPath + iconNameNew;
+                    iconNameNew = Path.Combine(iconPath, iconNameNew);
                     File.Copy(Request.Form["IconPath"], iconNameNew, true);
                     return iconNameNew;
                 }

@@ -716,7 +716,7 @@ namespace VAP_Portal
         /// <summary>
         /// roles is a '|' separated list of group names. Members of the three admin groups see
         /// every app. So does anyone for apps without an entry in appPermissions. Otherwise an app
-        /// is kept when "domain\group" appears in its allowed roles text.
+        /// is kept when "domain\group" is one of its ';' separated allowed roles.
         /// </summary>
         public static ArrayList GetAppListForUser(ArrayList appListAll, SortedList appPermissions, string roles, string domain, string appType, bool isExpired)
         {
@@ -744,16 +744,16 @@ namespace VAP_Portal
                 // appType is matched by substring, so it may list several types in one string.
                 if (appType.Contains(appData.Prog_type) && appData.ShowInTSWA == true)
                 {
+                    groups = roles.Split(new char[] { '|' });
                     if (appPermissions.ContainsKey(appData.Prog_id) && 
-                        !roles.Contains("Administrators") &&
-                        !roles.Contains("Domain Admins") &&
-                        !roles.Contains("Enterprise Admins"))
+                        Array.IndexOf(groups, "Administrators") < 0 &&
+                        Array.IndexOf(groups, "Domain Admins") < 0 &&
+                        Array.IndexOf(groups, "Enterprise Admins") < 0)
                     {
                         AllowedROles = (string)appPermissions[appData.Prog_id];
-                        groups = roles.Split(new char[] { '|' });
                         foreach (string role in groups)
                         {
-                            if (AllowedROles.Contains(domain + "\\" + role))
+                            if (Array.IndexOf(AllowedROles.Split(';'), domain + "\\" + role) >= 0)
                             {
                                 // Several matching groups would otherwise add the same app more
                                 // than once.

@@ -39,11 +39,15 @@ namespace VAP_Portal
 			}
 		}
 
-        protected void Page_UnLoad(object sender, EventArgs e)
+        protected void Page_Unload(object sender, EventArgs e)
         {
             if (dbReader != null)
             {
                 dbReader.Dispose();
+            }
+            if (conn != null)
+            {
+                conn.Close();
             }
         }
 
