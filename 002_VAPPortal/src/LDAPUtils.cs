@@ -31,7 +31,7 @@ namespace VAP_Portal
             if (arDomains == null || arDomains.Count == 0)
             {
                 arDomains = VAP_Utilities.EnumerateDomains();
-                context.Application.Add("domain_in_LAN", arDomains);
+                context.Application.Set("domain_in_LAN", arDomains);
             }
 
             UserData userdata = new UserData(context);

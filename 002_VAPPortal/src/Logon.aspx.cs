@@ -30,7 +30,7 @@ namespace VAP_Portal
                     domains_in_LAN = new ArrayList();
                     domains_in_LAN.Add("This Computer|WinNT:|" + Environment.MachineName);
                 }
-                this.Context.Application.Add("domain_in_LAN", domains_in_LAN);
+                this.Context.Application.Set("domain_in_LAN", domains_in_LAN);
             }
 
 			if (!string.IsNullOrEmpty(Request.Form["txtDomain"]) && !string.IsNullOrEmpty(Request.Form["txtUsername"])){

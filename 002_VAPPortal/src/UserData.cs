@@ -31,7 +31,7 @@ namespace VAP_Portal
             if (domainCollection == null || domainCollection.Count == 0)
             {
                 domainCollection = VAP_Utilities.EnumerateDomains();
-                context.Application.Add("domain_in_LAN", domainCollection);
+                context.Application.Set("domain_in_LAN", domainCollection);
             }
         }
 

@@ -22,7 +22,7 @@ namespace VAP_Portal
             if (domainInfo == null || domainInfo.Count == 0)
             {
                 domainInfo = VAP_Utilities.EnumerateDomains();
-                this.Context.Application.Add("domain_in_LAN", domainInfo);
+                this.Context.Application.Set("domain_in_LAN", domainInfo);
             }
             UserData userData = new UserData(this.Context);
             _Domain = userData.domain;

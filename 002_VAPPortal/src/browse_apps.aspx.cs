@@ -25,8 +25,8 @@ namespace VAP_Portal
                 DBUtils c = new DBUtils();
                 myAppList = c.getAppList("", "Administrators|Domain Admins", Request.PhysicalApplicationPath);
                 myPermissionList = c.getAllPermissions();
-                Application.Add("appList", myAppList);
-                Context.Application.Add("appPermissions", myPermissionList);
+                Application.Set("appList", myAppList);
+                Context.Application.Set("appPermissions", myPermissionList);
             }
             UserData myUserData = new UserData(Context);
 

@@ -48,7 +48,7 @@ namespace VAP_Portal
                     domains_found = new ArrayList();
                     domains_found.Add("This Computer|WinNT:|" + Environment.MachineName);
                 }
-                Context.Application.Add("domain_in_LAN", domains_found);
+                Context.Application.Set("domain_in_LAN", domains_found);
             }
 
             String ldapConnectString = VAP_Utilities.getLDAPConnectionString(domains_found, domain);

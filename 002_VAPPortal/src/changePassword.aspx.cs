@@ -35,7 +35,7 @@ namespace VAP_Portal
                 if (domainCollection == null || domainCollection.Count == 0)
                 {
                     domainCollection = VAP_Utilities.EnumerateDomains();
-                    this.Context.Application.Add("domain_in_LAN", domainCollection);
+                    this.Context.Application.Set("domain_in_LAN", domainCollection);
                 }
                 String adPath = VAP_Utilities.getLDAPConnectionString(domainCollection, target_domain);
                 String plainTextOldPassword = ticket.UserData;

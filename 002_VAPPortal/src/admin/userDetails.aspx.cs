@@ -26,7 +26,7 @@ namespace VAP_Portal.admin
             if (domainList == null || domainList.Count == 0)
             {
                 domainList = VAP_Utilities.EnumerateDomains();
-                Context.Application.Add("domain_in_LAN", domainList);
+                Context.Application.Set("domain_in_LAN", domainList);
             }
             UserData _UserData = new UserData(Context);
             if (String.IsNullOrEmpty(Request.QueryString["txtDomain"]))
