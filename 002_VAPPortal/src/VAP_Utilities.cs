@@ -291,7 +291,7 @@ namespace VAP_Portal
 
         //Destroys an icon and frees any memory the icon occupied.
         [DllImport("user32.dll", SetLastError = true)]
-        private static extern int DestroyIcon(IntPtr hIcon);
+        internal static extern int DestroyIcon(IntPtr hIcon);
 
         /// <summary>
         /// Called with no output buffers, so only the return value is used, as the icon count.

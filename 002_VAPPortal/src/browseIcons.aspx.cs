@@ -134,6 +134,7 @@ namespace VAP_Portal
                                 currentIcon.Save(fs);
                             }
                         }
+                        VAP_Utilities.DestroyIcon(hIcons[i]);
                     }
                 }
             }

@@ -182,6 +182,7 @@ namespace VAP_Portal
                             using (FileStream fs = new FileStream(rootPath + "icons\\icon_" + Session.SessionID + "_" + i + ".ico", FileMode.Create))
                                 icon.Save(fs);
                         }
+                        VAP_Utilities.DestroyIcon(hIcons[i]);
 
                     }
                 }

@@ -11,8 +11,8 @@
  * least that size, else the largest), written as a one-image .ico (or, for a PNG image, as the
  * .png) to a temporary file in $TMPDIR or /tmp and loaded by libgdiplus (the file is then deleted):
  * under Mono on Linux an HICON is a libgdiplus GpBitmap*, which Icon.FromHandle wraps (by
- * GdipCreateBitmapFromHICON, a copy) and Icon.Save writes as a 32-bit .ico. The handles are
- * never freed, as on Windows without DestroyIcon. Bad or unreadable files give 0.
+ * GdipCreateBitmapFromHICON, a copy) and Icon.Save writes as a 32-bit .ico. DestroyIcon, user32.dll's
+ * on Windows, frees such a handle. Bad or unreadable files give 0.
  * The file name arrives as UTF-8 (Mono marshals LPTStr with CharSet.Auto as char* on Linux); as the
  * DLL takes Windows paths, its backslashes are read as slashes.
  */
@@ -138,6 +138,7 @@ static int find_icon(const Buf *f, int index, int cx, int cy, Img *best)
 /* libgdiplus, the one Mono's System.Drawing uses in this process. */
 static int (*startup)(uintptr_t *, const void *, void *);
 static int (*from_file)(const uint16_t *, void **);
+static int (*dispose)(void *);
 static pthread_once_t once = PTHREAD_ONCE_INIT;
 
 static void load_gdiplus(void)
@@ -147,6 +148,7 @@ static void load_gdiplus(void)
     if (!h) return;
     startup = (int (*)(uintptr_t *, const void *, void *))dlsym(h, "GdiplusStartup");
     from_file = (int (*)(const uint16_t *, void **))dlsym(h, "GdipCreateBitmapFromFile");
+    dispose = (int (*)(void *))dlsym(h, "GdipDisposeImage");
     struct { uint32_t version; void *debug; int no_thread, no_codecs; } input = { 1, NULL, 0, 0 };
     uintptr_t token;
     if (!startup || !from_file || startup(&token, &input, NULL) != 0)
@@ -207,4 +209,11 @@ int GetIcons(const char *fileName, int iconIndex, int cxIcon, int cyIcon,
     }
     free(data);
     return count;
+}
+
+/* Frees an icon handle of GetIcons; nonzero on success. */
+int DestroyIcon(void *hicon)
+{
+    pthread_once(&once, load_gdiplus);
+    return hicon && dispose && dispose(hicon) == 0;
 }
