@@ -1,5 +1,5 @@
 # make test: build everything, then run the tests. make run: serve the portal on http://127.0.0.1:8080/
-SITE := 002_VAPPortal/src
+SITE := VAP_Portal/src
 REGIIS := stubs/aspnet_regiis/bin/Microsoft.NET/Framework/v2.0.50727
 
 .PHONY: build test run
@@ -8,11 +8,11 @@ build:
 	dotnet build $(SITE)/VAP_Portal.csproj
 	gcc -shared -fPIC -O2 -Wall -o $(SITE)/bin/libadvapi32.so stubs/native/advapi32.c
 	gcc -shared -fPIC -O2 -Wall -o $(SITE)/bin/libIconsExtractor.so stubs/native/IconsExtractor.c
-	dotnet build 001_InstallerCustomActions/example/SetupExample.csproj
+	dotnet build InstallerCustomActions/example/SetupExample.csproj
 	mkdir -p $(REGIIS)
 	mcs -r:System.Configuration -out:$(REGIIS)/aspnet_regiis.exe stubs/aspnet_regiis/aspnet_regiis.cs stubs/DirectoryServices/*.cs
 	mkdir -p $(SITE)/App_Data $(SITE)/tmp stubs/RemoteAppManager/bin
-	test -f $(SITE)/App_Data/vaportal.mdb || sqlite3 $(SITE)/App_Data/vaportal.mdb < 002_VAPPortal/vaportal.sql
+	test -f $(SITE)/App_Data/vaportal.mdb || sqlite3 $(SITE)/App_Data/vaportal.mdb < VAP_Portal/vaportal.sql
 	mcs -out:stubs/RemoteAppManager/bin/RemoteAppManager.exe stubs/RemoteAppManager/RemoteAppManager.cs
 
 test: build

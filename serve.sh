@@ -1,12 +1,12 @@
 #!/usr/bin/env bash
 # Serves the portal on http://127.0.0.1:PORT/ (default 8080): nginx in front of Debian's
-# fastcgi-mono-server4, which runs the site in SITE (default 002_VAPPortal/src). Stops both on exit.
+# fastcgi-mono-server4, which runs the site in SITE (default VAP_Portal/src). Stops both on exit.
 # Usage: serve.sh [PORT [SITE]]
 set -eu
 port=${1:-8080}
 fcgi=$((port + 1000))
 top=$(cd "$(dirname "$0")" && pwd)
-site=${2:-$top/002_VAPPortal/src}
+site=${2:-$top/VAP_Portal/src}
 run=$(mktemp -d)
 chmod 755 "$run"
 sed -e "s#@RUN@#$run#g" -e "s#@SITE@#$site#g" -e "s#@PORT@#$port#g" -e "s#@FCGI@#$fcgi#g" \

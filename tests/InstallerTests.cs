@@ -29,7 +29,7 @@ namespace PortalTests
         private string Setup(string action, params string[] parameters)
         {
             ProcessStartInfo start = new ProcessStartInfo("mono") { RedirectStandardOutput = true };
-            start.ArgumentList.Add(Portal.Top + "/001_InstallerCustomActions/example/bin/SetupExample.exe");
+            start.ArgumentList.Add(Portal.Top + "/InstallerCustomActions/example/bin/SetupExample.exe");
             start.ArgumentList.Add(action);
             foreach (string parameter in parameters) start.ArgumentList.Add(parameter);
             start.Environment["MONO_IOMAP"] = "all";

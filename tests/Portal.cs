@@ -24,12 +24,12 @@ namespace PortalTests
         public Portal()
         {
             Site = Path.Combine(Path.GetTempPath(), "vap-site-" + Guid.NewGuid().ToString("N"));
-            Copy(Path.Combine(Top, "002_VAPPortal", "src"), Site);
+            Copy(Path.Combine(Top, "VAP_Portal", "src"), Site);
             Directory.CreateDirectory(Path.Combine(Site, "App_Data"));
             File.Copy(Path.Combine(Top, "tests", "data", "directory.txt"), Data("directory.txt"), true);
             Directory.CreateDirectory(Path.Combine(Site, "tmp"));
             File.Delete(Data("vaportal.mdb"));
-            Run("sh", "-c \"sqlite3 '" + Data("vaportal.mdb") + "' < '" + Path.Combine(Top, "002_VAPPortal", "vaportal.sql") + "'\"");
+            Run("sh", "-c \"sqlite3 '" + Data("vaportal.mdb") + "' < '" + Path.Combine(Top, "VAP_Portal", "vaportal.sql") + "'\"");
             server = Process.Start(new ProcessStartInfo("bash", $"\"{Top}/serve.sh\" {Port} \"{Site}\"")
                 { RedirectStandardOutput = true, RedirectStandardError = true });
             using HttpClient client = new HttpClient();
