@@ -43,9 +43,12 @@ namespace PortalTests
         private Browser Bulletins()
         {
             Browser admin = portal.SignedIn("TEST", "root", "RootPw1");
-            if (!File.ReadAllText(Path.Combine(portal.Site, "web.config")).Contains("Database=vaportal;User ID=vapadmin"))
-            {
+            bool saved = File.ReadAllText(Path.Combine(portal.Site, "web.config")).Contains("Database=vaportal;User ID=vapadmin");
+            // The shipped web.config names the database already; a new MariaDB lacks it until a test creates it.
+            if (!saved || Portal.Run("mysql", "-u root -N -e \"SHOW DATABASES LIKE 'vaportal'\"").Trim() == "")
                 admin.Post("bulletins/SetupDatabase.aspx", With(MySql, "actionverb", "test"));
+            if (!saved)
+            {
                 admin.Post("bulletins/SetupDatabase.aspx", With(MySql, "actionverb", "save"));
                 Assert.Contains("value=\"vapadmin\"", SetupPageOnce(admin, "value=\"vapadmin\""));
             }
@@ -72,6 +75,9 @@ namespace PortalTests
             string config = Path.Combine(portal.Site, "web.config");
             File.WriteAllText(config, Regex.Replace(File.ReadAllText(config), "name=\"myBulletins\" connectionString=\"[^\"]*\"",
                 "name=\"myBulletins\" connectionString=\"Provider=SQLOLEDB;Server=db1\\SQLEXPRESS;Port=1500;Database=vap;UID=sa;PWD=pw1\""));
+            // serve.sh restarts the application once web.config has changed: sign in to the new one.
+            string asax = Path.Combine(portal.Site, "Global.asax");
+            for (int i = 0; i < 40 && File.GetLastWriteTimeUtc(asax) < File.GetLastWriteTimeUtc(config); i++) Thread.Sleep(250);
             Browser admin = portal.SignedIn("TEST", "root", "RootPw1");
             string page = SetupPageOnce(admin, "value=\"db1\"");
             Assert.Contains("<option value=\"mssql\" selected=\"selected\">", page);
