@@ -36,14 +36,14 @@ namespace VAP_Portal
 			if (!string.IsNullOrEmpty(Request.Form["txtDomain"]) && !string.IsNullOrEmpty(Request.Form["txtUsername"])){
 
 				//create LDAP connection object						
-                string connnStr = VAP_Utilities.getLDAPConnectionString(domains_in_LAN, Request.Form["txtDomain"]);
+                string connStr = VAP_Utilities.getLDAPConnectionString(domains_in_LAN, Request.Form["txtDomain"]);
                 log.Debug("Domain count: " + domains_in_LAN.Count);
-				LdapAuthentication adAuth = new LdapAuthentication(connnStr);							
-                if (log.IsDebugEnabled) log.Debug("LDAP Connection: " + connnStr);
+				LdapAuthentication adAuth = new LdapAuthentication(connStr);							
+                if (log.IsDebugEnabled) log.Debug("LDAP Connection: " + connStr);
 				try
 				{
                     bool loggedon;
-                    if (connnStr.Contains("WinNT:"))
+                    if (connStr.Contains("WinNT:"))
                         loggedon = adAuth.IsLocalMachineAuthenticated(Request.Form["txtUsername"], Request.Form["txtPassword"]);
                     else
                         loggedon = adAuth.IsAuthenticated(Request.Form["txtDomain"], Request.Form["txtUsername"], Request.Form["txtPassword"]);
@@ -56,13 +56,13 @@ namespace VAP_Portal
                         
 						if (log.IsDebugEnabled) log.Debug("Login user: " + Request.Form["txtUsername"] + ", fullname: " + adAuth.GetFullName());
 
-						TripleDESImpl BdecInst = UserData.PasswordCipher(Request.Form["txtDomain"], Request.Form["txtUsername"]);
+						TripleDESImpl passwordCipher = UserData.PasswordCipher(Request.Form["txtDomain"], Request.Form["txtUsername"]);
                         groups = Request.Form["txtDomain"] + "|" + groups; 			
-						groups += BdecInst.Encrypt(Request.Form["txtPassword"]);
+						groups += passwordCipher.Encrypt(Request.Form["txtPassword"]);
                         groups = groups + "|" + adAuth.GetFullName();
 						if (log.IsDebugEnabled) log.Debug("User Data for the cookie is prepared.");
 
-                        bool isPersistent = (string.IsNullOrEmpty(Request.Form["chkPersist"]) ? 0 : 1) == 1 ? true : false;
+                        bool isPersistent = !string.IsNullOrEmpty(Request.Form["chkPersist"]);
                         FormsAuthenticationTicket authTicket = new FormsAuthenticationTicket(1,
                                                                                             Request.Form["txtUsername"], 
                                                                                             DateTime.Now,

@@ -36,10 +36,10 @@ namespace VAP_Portal.demo
 			if (!string.IsNullOrEmpty(Request.Form["txtDomain"]) && !string.IsNullOrEmpty(Request.Form["txtUsername"])){
 
 				//create LDAP connection object						
-                string connnStr = VAP_Utilities.getLDAPConnectionString(domains_in_LAN, Request.Form["txtDomain"]);
+                string connStr = VAP_Utilities.getLDAPConnectionString(domains_in_LAN, Request.Form["txtDomain"]);
                 log.Debug("Domain count: " + domains_in_LAN.Count);
-				LdapAuthentication adAuth = new LdapAuthentication(connnStr);							
-                if (log.IsDebugEnabled) log.Debug("LDAP Connection: " + connnStr);
+				LdapAuthentication adAuth = new LdapAuthentication(connStr);							
+                if (log.IsDebugEnabled) log.Debug("LDAP Connection: " + connStr);
                 try
                 {
                     bool loggedon = true;
@@ -48,9 +48,9 @@ namespace VAP_Portal.demo
 						String groups = "";
 
                         //Create the ticket, and add the groups.
-						TripleDESImpl BdecInst = UserData.PasswordCipher("RALNEDOR", Request.Form["txtUsername"]);
+						TripleDESImpl passwordCipher = UserData.PasswordCipher("RALNEDOR", Request.Form["txtUsername"]);
 						groups = "RALNEDOR" + "|" + "Domain Admins|Administrators|"; 			
-                        groups += BdecInst.Encrypt("<DEMO_PASSWORD>");
+                        groups += passwordCipher.Encrypt("<DEMO_PASSWORD>");
 
                         groups += "|" + "VAPortal Demo User";
 
