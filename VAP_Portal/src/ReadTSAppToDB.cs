@@ -153,8 +153,7 @@ namespace VAP_Portal {
                 myApp_hkml = Registry.LocalMachine.OpenSubKey(regLocation + @"\Applications\" + myApp);
                 myCommand = new OleDbCommand("Select Prog_id FROM programs WHERE Prog_name=@Prog_name", conn);
                 myCommand.Parameters.AddWithValue("@Prog_name", myApp);
-                object myProg_id = null;
-                myProg_id = myCommand.ExecuteScalar();
+                object myProg_id = myCommand.ExecuteScalar();
                 if (myProg_id != null) {
                     myCommand = new OleDbCommand("UPDATE programs SET ShowInTSWA=@ShowInTSWA WHERE Prog_id=@Prog_id", conn);
                     // Convert.ToInt16 turns a missing value into 0.
@@ -173,7 +172,7 @@ namespace VAP_Portal {
                     myCommand.Parameters.AddWithValue("@ShortPath", myApp_hkml.GetValue("ShortPath")==null?string.Empty:(string)myApp_hkml.GetValue("ShortPath")  );
                     myCommand.Parameters.AddWithValue("@IconPath", myApp_hkml.GetValue("IconPath"));
                     myCommand.Parameters.AddWithValue("@ShowInTSWA", Convert.ToInt16(myApp_hkml.GetValue("ShowInTSWA")));
-                    myCommand.Parameters.AddWithValue("@Host", host_id.ToString());
+                    myCommand.Parameters.AddWithValue("@Host", host_id);
 
                     if (log.IsDebugEnabled) {
                         log.Debug("Add " + myApp + " from TSWebApp to database, path:  " + myApp_hkml.GetValue("Path") + ",prog_id:" + myProg_id);
@@ -201,13 +200,13 @@ namespace VAP_Portal {
                 // Splitting on both CR and LF leaves empty entries between them, which the next
                 // check skips.
                 string[] mySettings = settings.Split('\r', '\n');
-                foreach (string myMySetting in mySettings) {
+                foreach (string setting in mySettings) {
                     // This is a prefix match, and the first matching line wins. Returns "" when
                     // the settings are empty or no line matches.
-                    if (!String.IsNullOrEmpty(myMySetting) && myMySetting.StartsWith(key)) {
+                    if (!String.IsNullOrEmpty(setting) && setting.StartsWith(key)) {
                         // RDP setting lines have the form name:type:value, so the text after the
                         // last colon is the value. For example, "server port:i:3389" gives "3389".
-                        ret = myMySetting.Substring(myMySetting.LastIndexOf(':') + 1);
+                        ret = setting.Substring(setting.LastIndexOf(':') + 1);
                         break;
                     }
                 }
@@ -239,7 +238,7 @@ namespace VAP_Portal {
                     appData.IconPath = dr["IconPath"] as string;
                     appData.ShortPath = dr["ShortPath"] as string;
                     // ShowInTSWA is true only for a non-null value greater than zero.
-                    appData.ShowInTSWA = (!dr.IsDBNull(6) && dr.GetInt16(6)>0 ? 1 : 0) == 1;
+                    appData.ShowInTSWA = !dr.IsDBNull(6) && dr.GetInt16(6)>0;
                     // A null Parent_id becomes 0.
                     appData.Parent_id = dr.IsDBNull(7) ? 0 : dr.GetInt32(7);
                     // A null Prog_type keeps the default set by AppData.

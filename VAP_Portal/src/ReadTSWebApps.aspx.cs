@@ -44,8 +44,8 @@ namespace VAP_Portal
                     removeFromTsAppAllowList(Request.Form["prog_name"]);
                         }
             }
-            ReadTSAppToDB mapp = new ReadTSAppToDB(Request.ServerVariables["SERVER_NAME"], Request.PhysicalApplicationPath);
-            myAppList = mapp.getTSWebApps();
+            ReadTSAppToDB appReader = new ReadTSAppToDB(Request.ServerVariables["SERVER_NAME"], Request.PhysicalApplicationPath);
+            myAppList = appReader.getTSWebApps();
             Context.Application.Set("appList", myAppList);
 
             SortedList appPermissions = (SortedList)Application.Get("appPermissions");

@@ -210,8 +210,8 @@ namespace VAP_Portal
             FormsAuthenticationTicket authCookieData = System.Web.Security.FormsAuthentication.Decrypt(authCookie.Value);
             string[] userData = authCookieData.UserData.Split('|');
 
-            TripleDESImpl BdecInst = UserData.PasswordCipher(userData[0], this.Context.User.Identity.Name);
-            int logOn = VAP_Utilities.LogonUser(HttpContext.Current.User.Identity.Name, userData[0], BdecInst.Decrypt(userData[userData.Length - 2]), 3, 0, out token);
+            TripleDESImpl passwordCipher = UserData.PasswordCipher(userData[0], this.Context.User.Identity.Name);
+            int logOn = VAP_Utilities.LogonUser(HttpContext.Current.User.Identity.Name, userData[0], passwordCipher.Decrypt(userData[userData.Length - 2]), VAP_Utilities.LOGON32_LOGON_NETWORK, VAP_Utilities.LOGON32_PROVIDER_DEFAULT, out token);
             if (logOn > 0)
             {
                 VAP_Utilities.ImpersonateLoggedOnUser(token);
@@ -273,10 +273,10 @@ namespace VAP_Portal
             FormsAuthenticationTicket authCookieData = System.Web.Security.FormsAuthentication.Decrypt(authCookie.Value);
             string[] userData = authCookieData.UserData.Split('|');
 
-            TripleDESImpl BdecInst = UserData.PasswordCipher(userData[0], this.Context.User.Identity.Name);
-            VAP_Utilities v = new VAP_Utilities();
+            TripleDESImpl passwordCipher = UserData.PasswordCipher(userData[0], this.Context.User.Identity.Name);
+            VAP_Utilities util = new VAP_Utilities();
 
-            if (v.impersonateValidUser(this.Context.User.Identity.Name, userData[0], BdecInst.Decrypt(userData[userData.Length - 2])))
+            if (util.impersonateValidUser(this.Context.User.Identity.Name, userData[0], passwordCipher.Decrypt(userData[userData.Length - 2])))
             {
                 string registryName = System.Configuration.ConfigurationManager.AppSettings["TsAppAllowList"];
                 if (string.IsNullOrEmpty(registryName))
@@ -330,7 +330,7 @@ namespace VAP_Portal
                 }
                 _hklm.Close();
 
-                v.undoImpersonation();
+                util.undoImpersonation();
             }
             else
             {
@@ -341,9 +341,9 @@ namespace VAP_Portal
 
         private void addToUsageLogs() 
         {
-            DBUtils dbUilts = new DBUtils();
-            dbUilts.SaveUsageLogs(Server.MapPath("./"), User.Identity.Name, appData.Prog_name, "Modified", Request.UserHostAddress);
-            dbUilts = null;
+            DBUtils dbUtils = new DBUtils();
+            dbUtils.SaveUsageLogs(Server.MapPath("./"), User.Identity.Name, appData.Prog_name, "Modified", Request.UserHostAddress);
+            dbUtils = null;
         }
 
         private string handleIconFile()

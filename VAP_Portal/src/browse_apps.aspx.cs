@@ -22,9 +22,9 @@ namespace VAP_Portal
             SortedList myPermissionList = (SortedList)Context.Application.Get("appPermissions");
             if (myAppList == null || myAppList.Count == 0 || myPermissionList == null || myPermissionList.Count == 0)
             {
-                DBUtils c = new DBUtils();
-                myAppList = c.getAppList("", "Administrators|Domain Admins", Request.PhysicalApplicationPath);
-                myPermissionList = c.getAllPermissions();
+                DBUtils dbUtils = new DBUtils();
+                myAppList = dbUtils.getAppList("", "Administrators|Domain Admins", Request.PhysicalApplicationPath);
+                myPermissionList = dbUtils.getAllPermissions();
                 Application.Set("appList", myAppList);
                 Context.Application.Set("appPermissions", myPermissionList);
             }

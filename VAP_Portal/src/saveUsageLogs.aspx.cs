@@ -18,9 +18,9 @@ namespace VAP_Portal
 		{
             if (!string.IsNullOrEmpty(Request.Form["prog_name"]))
             {
-                DBUtils dbUilts = new DBUtils();
-                dbUilts.SaveUsageLogs(Server.MapPath("./"), Request.Form["domain"] + @"\" + Request.Form["username"], Request.Form["prog_name"], "Launch", Request.UserHostAddress);
-                dbUilts = null;
+                DBUtils dbUtils = new DBUtils();
+                dbUtils.SaveUsageLogs(Server.MapPath("./"), Request.Form["domain"] + @"\" + Request.Form["username"], Request.Form["prog_name"], "Launch", Request.UserHostAddress);
+                dbUtils = null;
             }
 		}
 		#region Web Form Designer generated code
