@@ -67,11 +67,11 @@ namespace VAP_Portal
                 foreach (SearchResult sr in results)
                 {
                     if (objSearchResult != null) objSearchResult.Close();
-                    objSearchResult = (DirectoryEntry)sr.GetDirectoryEntry();
+                    objSearchResult = sr.GetDirectoryEntry();
                     oneData = new LDAPData();
                     foreach (string propertyname in objSearchResult.Properties.PropertyNames)
                         oneData.SetProperty(propertyname, objSearchResult.Properties[propertyname][0].ToString());
-                    oneData.SetProperty("memberof", getGroupMemebrs(objSearchResult));
+                    oneData.SetProperty("memberof", getMemberOf(objSearchResult));
 
                     if (String.IsNullOrEmpty(context.Request.Form["txtGroup"]) ||
                         oneData.memberOf.ToLower().Contains(context.Request.Form["txtGroup"].ToLower()))
@@ -139,7 +139,7 @@ namespace VAP_Portal
                                 else
                                     oneData.SetProperty(propertyname, child.Properties[propertyname][0].ToString());
                             }
-                            oneData.SetProperty("memberof", getGroupMemebrs(child));
+                            oneData.SetProperty("memberof", getMemberOf(child));
 
                             if ((string.IsNullOrEmpty(context.Request.Form["isLockout"]) || oneData.IsAccountLockout())
                                 && (string.IsNullOrEmpty(context.Request.Form["isPwdExpired"]) || oneData.IsAccountPwdExpired())
@@ -245,17 +245,17 @@ namespace VAP_Portal
             return escaped.ToString();
         }
 
-        private string getGroupMemebrs(DirectoryEntry entry)
+        private string getMemberOf(DirectoryEntry entry)
         {
             String groups = "";
 
             object memberOf = entry.Invoke("groups");
             string name;
-            DirectoryEntry channelMapping;
+            DirectoryEntry groupEntry;
             foreach (object member in (System.Collections.IEnumerable)memberOf)
             {
-                channelMapping = new DirectoryEntry(member);
-                name = channelMapping.Name;
+                groupEntry = new DirectoryEntry(member);
+                name = groupEntry.Name;
                 if (name.ToUpper().StartsWith("CN="))
                     name = name.Substring(3);
 
@@ -276,7 +276,6 @@ namespace VAP_Portal
             string objectGUID = string.Empty;
             try
             {
-                string oGUID = string.Empty;
                 string connectionPrefix = "LDAP://" + ldapPath;
                 DirectoryEntry dirEntry = new DirectoryEntry(connectionPrefix);
                 DirectoryEntry newUser = dirEntry.Children.Add("CN=" + fullName, "user");
@@ -312,7 +311,7 @@ namespace VAP_Portal
           {
              DirectoryEntry oDE = new DirectoryEntry("LDAP://" + userDn);
              int val = (int)oDE.Properties["userAccountControl"].Value;
-             oDE.Properties["userAccountControl"].Value = val & ~0x2;  
+             oDE.Properties["userAccountControl"].Value = val & ~(int)FlagEnum.ADS_UF_ACCOUNTDISABLE;  
              //ADS_UF_NORMAL_ACCOUNT = 0x200;  ADS_UF_ACCOUNTDISABLE = 0x00000002; 
              oDE.CommitChanges();
              oDE.Close();
@@ -329,7 +328,7 @@ namespace VAP_Portal
             {
                 DirectoryEntry oDE = new DirectoryEntry("LDAP://" + userDn);
                 int val = (int)oDE.Properties["userAccountControl"].Value;
-                oDE.Properties["userAccountControl"].Value = val | 0x2;  
+                oDE.Properties["userAccountControl"].Value = val | (int)FlagEnum.ADS_UF_ACCOUNTDISABLE;  
                 //ADS_UF_NORMAL_ACCOUNT = 0x200;  ADS_UF_ACCOUNTDISABLE = 0x00000002; 
                 oDE.CommitChanges();
                 oDE.Close();
@@ -495,12 +494,10 @@ namespace VAP_Portal
                     domainSuffix = domainSuffix.Substring(3).Replace(",DC=", ".");
                     domainSuffix = VAP_Utilities.getDomainController((System.Collections.ArrayList)context.Application.Get("domain_in_LAN"), domainSuffix);
 
-                    object OuDn = GetObjectDistinguishedName(objectClass.organizationalUnit, returnType.DirectoryEntry, newLocation, domainSuffix);
-                    newParent = (DirectoryEntry)OuDn;
+                    newParent = (DirectoryEntry)GetObjectDistinguishedName(objectClass.organizationalUnit, returnType.DirectoryEntry, newLocation, domainSuffix);
                 }
                 //move the Object to the new parent
-                string Oname = objectEntry.Name;
-                objectEntry.MoveTo(newParent, Oname);
+                objectEntry.MoveTo(newParent, objectEntry.Name);
             }
             catch(Exception ex)
             {

@@ -345,7 +345,7 @@ namespace VAP_Portal
 
         [DllImport("Netapi32", CharSet = CharSet.Auto, SetLastError = true), SuppressUnmanagedCodeSecurity]
         public static extern int NetServerEnum(
-        string ServerNane, // must be null
+        string ServerName, // must be null
         int dwLevel,
         ref IntPtr pBuf,
         int dwPrefMaxLen,
@@ -494,18 +494,13 @@ namespace VAP_Portal
 
             ArrayList ldapServers = new ArrayList();
             string dnsroot; // dnsroot=dns name
-            string nametobe;
-            string path;
+            string flatName;
             foreach (SearchResult sR in results)
             {
                 dnsroot = sR.GetDirectoryEntry().Properties["name"].Value.ToString();
-                nametobe = sR.GetDirectoryEntry().Properties["flatName"].Value.ToString();
-                path = sR.GetDirectoryEntry().Name.ToString();
-                path = dnsroot.Replace(".", ",DC=");
+                flatName = sR.GetDirectoryEntry().Properties["flatName"].Value.ToString();
 
-                path = path.Replace("CN", "DC");
-
-                ldapServers.Add(dnsroot + "|" + GetDomainController(dnsroot) + "|" + nametobe);
+                ldapServers.Add(dnsroot + "|" + GetDomainController(dnsroot) + "|" + flatName);
             }
             results.Dispose();
             deSearch.Dispose();
@@ -549,13 +544,13 @@ namespace VAP_Portal
                 mySearcher.Filter = "(objectClass=trustedDomain)";
 
                 results = mySearcher.FindAll();
-                string rootDackageName;
+                string trustedDomainName;
 
                 foreach (SearchResult result in results)
                 {
-                    rootDackageName = result.Properties["name"][0].ToString();
+                    trustedDomainName = result.Properties["name"][0].ToString();
 
-                    ldapServers.Add(rootDackageName);
+                    ldapServers.Add(trustedDomainName);
                 }
             }
             catch (Exception ex)
@@ -579,12 +574,12 @@ namespace VAP_Portal
             mySearcher.PropertiesToLoad.Add("NETBIOSName");
             mySearcher.PropertiesToLoad.Add("flatName");
             SearchResultCollection results = mySearcher.FindAll();
-            string dnsro;
+            string dnsRoot;
             foreach (SearchResult result in results)
             {
-                dnsro = result.Properties["dnsroot"][0].ToString();
+                dnsRoot = result.Properties["dnsroot"][0].ToString();
                 string ncname = result.Properties["ncname"][0].ToString();
-                ldapServers.Add(dnsro + "-" + result.Properties["NETBIOSName"][0].ToString());
+                ldapServers.Add(dnsRoot + "-" + result.Properties["NETBIOSName"][0].ToString());
             }
 
             mySearcher = new DirectorySearcher(configRoot);
@@ -732,7 +727,7 @@ namespace VAP_Portal
             ArrayList appListUser = new ArrayList();
             string[] groups;
             AppData appData;
-            string AllowedROles;
+            string allowedRoles;
 
             foreach (object obj in appListAll)
             {
@@ -759,10 +754,10 @@ namespace VAP_Portal
                         Array.IndexOf(groups, "Domain Admins") < 0 &&
                         Array.IndexOf(groups, "Enterprise Admins") < 0)
                     {
-                        AllowedROles = (string)appPermissions[appData.Prog_id];
+                        allowedRoles = (string)appPermissions[appData.Prog_id];
                         foreach (string role in groups)
                         {
-                            if (Array.IndexOf(AllowedROles.Split(';'), domain + "\\" + role) >= 0)
+                            if (Array.IndexOf(allowedRoles.Split(';'), domain + "\\" + role) >= 0)
                             {
                                 // Several matching groups would otherwise add the same app more
                                 // than once.
@@ -809,14 +804,14 @@ namespace VAP_Portal
         {
             if (string.IsNullOrEmpty(dateTimeStr) || dateTimeStr.Length < 14) return "";
 
-            DateTime striDate = new DateTime(int.Parse(dateTimeStr.Substring(0, 4)),
+            DateTime date = new DateTime(int.Parse(dateTimeStr.Substring(0, 4)),
                 int.Parse(dateTimeStr.Substring(4, 2)),
                 int.Parse(dateTimeStr.Substring(6, 2)),
                 int.Parse(dateTimeStr.Substring(8, 2)),
                 int.Parse(dateTimeStr.Substring(10, 2)),
                 int.Parse(dateTimeStr.Substring(12, 2)));
 
-            return striDate.ToString();
+            return date.ToString();
         }
 
         /// <summary>
@@ -824,7 +819,7 @@ namespace VAP_Portal
         /// </summary>
         public static bool IsAccountActive(int userAccountControl)
         {
-            int flag = Convert.ToInt32(FlagEnum.ADS_UF_ACCOUNTDISABLE);
+            int flag = (int)FlagEnum.ADS_UF_ACCOUNTDISABLE;
             int flagExists = flag & userAccountControl;
             if (flagExists > 0) return false;
 
@@ -836,7 +831,7 @@ namespace VAP_Portal
         /// </summary>
         public static bool IsAccountLockout(int userAccountControl)
         {
-            int flag = Convert.ToInt32(FlagEnum.ADS_UF_LOCKOUT);
+            int flag = (int)FlagEnum.ADS_UF_LOCKOUT;
             int flagExists = flag & userAccountControl;
             if (flagExists > 0) return true;
 
@@ -848,7 +843,7 @@ namespace VAP_Portal
         /// </summary>
         public static bool IsAccountPwdExpired(int userAccountControl)
         {
-            int flag = Convert.ToInt32(FlagEnum.ADS_UF_PASSWORD_EXPIRED);
+            int flag = (int)FlagEnum.ADS_UF_PASSWORD_EXPIRED;
             int flagExists = flag & userAccountControl;
             if (flagExists > 0) return true;
 

@@ -121,9 +121,9 @@ namespace VAP_Portal
             localMachine.Children.SchemaFilter.Add("user");
 
             strName = strName.ToUpper();
-            foreach (DirectoryEntry group in localMachine.Children)
+            foreach (DirectoryEntry user in localMachine.Children)
             {
-                s = group.Properties["FullName"][0].ToString().ToUpper();
+                s = user.Properties["FullName"][0].ToString().ToUpper();
                 if (strName != "" && comparator.Equals("start") && !s.StartsWith(strName))
                     continue;
                 else if (strName != "" && comparator.Equals("is") && !s.Equals(strName))
@@ -131,17 +131,17 @@ namespace VAP_Portal
                 else if (strName != "" && comparator.Equals("contain") && !s.Contains(strName))
                     continue;
 
-                if (group.Properties["FullName"][0].ToString() == "")
-                    s = group.Name;
+                if (user.Properties["FullName"][0].ToString() == "")
+                    s = user.Name;
                 else
-                    s = group.Properties["FullName"][0].ToString();
+                    s = user.Properties["FullName"][0].ToString();
 
-                if (VAP_Utilities.IsAccountActive(Int32.Parse(group.Properties["UserFlags"][0].ToString())))
+                if (VAP_Utilities.IsAccountActive(Int32.Parse(user.Properties["UserFlags"][0].ToString())))
                     accountState = @"Active";
                 else
                     accountState = @"Disable";
                     
-                appUsers.Add(group.Name + "|" + s + @"|||" + s + "|" + accountState);
+                appUsers.Add(user.Name + "|" + s + @"|||" + s + "|" + accountState);
             }
 
             return appUsers;

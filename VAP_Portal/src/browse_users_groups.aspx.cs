@@ -171,7 +171,7 @@ namespace VAP_Portal
             {
                 if (entry != null) entry.Dispose();
             }
-            return retValue; ;
+            return retValue;
         }
 
         private ArrayList searchLocalUsersAndGroups(String strName, String comparator)
@@ -183,27 +183,27 @@ namespace VAP_Portal
             localMachine.Children.SchemaFilter.Add("group");
 
             strName = strName.ToUpper();
-            foreach (DirectoryEntry group in localMachine.Children)
+            foreach (DirectoryEntry child in localMachine.Children)
             {
-                if (group.SchemaClassName == "User")
+                if (child.SchemaClassName == "User")
                 {
-                    s = group.Properties["FullName"][0].ToString().ToUpper();
+                    s = child.Properties["FullName"][0].ToString().ToUpper();
                     if (strName != "" &&
                         ((comparator.Equals("start") && !s.StartsWith(strName)) ||
                          (comparator.Equals("is") && !s.Equals(strName))))
                         continue;
 
-                    retValue.Add(group.SchemaClassName + "|" + group.Properties["FullName"][0] + @"|" + group.Name);
+                    retValue.Add(child.SchemaClassName + "|" + child.Properties["FullName"][0] + @"|" + child.Name);
                 }
                 else
                 {
-                    s = group.Name.ToUpper();
+                    s = child.Name.ToUpper();
                     if (strName != "" && 
                         ((comparator.Equals("start") && !s.StartsWith(strName)) ||
                          (comparator.Equals("is") && !s.Equals(strName))))
                         continue;
 
-                    retValue.Add(group.SchemaClassName + "|" + group.Properties["Description"][0] + @"|" + group.Name);
+                    retValue.Add(child.SchemaClassName + "|" + child.Properties["Description"][0] + @"|" + child.Name);
                 }
             }
 

@@ -89,10 +89,10 @@ namespace VAP_Portal
                 directoryEntry = new DirectoryEntry(adPath, domainAndUsername, old_pwd);
                 Object nativeObj = directoryEntry.NativeObject; // forces a bind with the given credentials
 
-                DirectorySearcher SeachObj = new DirectorySearcher(directoryEntry);
-                SeachObj.Filter = "(SAMAccountName=" + LDAPUtils.EscapeLdapFilterValue(User.Identity.Name) + ")";
-                SeachObj.PropertiesToLoad.Add("cn");
-                SearchResult result = SeachObj.FindOne();
+                DirectorySearcher search = new DirectorySearcher(directoryEntry);
+                search.Filter = "(SAMAccountName=" + LDAPUtils.EscapeLdapFilterValue(User.Identity.Name) + ")";
+                search.PropertiesToLoad.Add("cn");
+                SearchResult result = search.FindOne();
                 if (result == null)
                 {
                     strMesg = "Failed to change your password, user(" + User.Identity.Name + ") may not exist.";
