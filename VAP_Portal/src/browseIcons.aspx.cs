@@ -105,12 +105,10 @@ namespace VAP_Portal
                 IntPtr[] hIcons;
                 if (iconNum < MaxIcons_Per_Call)
                 {
-                    hIcons = new IntPtr[iconNum];
                     hIcons = VAP_Utilities.getIcons(filePath, iconIndex, iconNum, 32);
                 }
                 else
                 {
-                    hIcons = new IntPtr[MaxIcons_Per_Call];
                     hIcons = VAP_Utilities.getIcons(filePath, iconIndex, MaxIcons_Per_Call, 32);
                 }
                 log.Debug("hIcons count: " + (hIcons == null ? 0 : hIcons.Length));

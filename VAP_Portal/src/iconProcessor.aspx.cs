@@ -91,8 +91,7 @@ namespace VAP_Portal
                 foreach (string currFile in Directory.GetFiles(strPathFileFolder))
                 {
 
-                    System.DateTime objExpirationTime = System.DateTime.Now;
-                    objExpirationTime = objExpirationTime.AddMinutes(-20);
+                    System.DateTime objExpirationTime = System.DateTime.Now.AddMinutes(-20);
 
                     if (File.GetCreationTime(currFile) < objExpirationTime)
                     {
@@ -149,12 +148,10 @@ namespace VAP_Portal
                 
                 if (iconNum < MaxIcons_Per_Call)
                 {
-                    hIcons = new IntPtr[iconNum];
                     hIcons = VAP_Utilities.getIcons(filePath, iconIndex, iconNum, iconSize);
                 }
                 else
                 {
-                    hIcons = new IntPtr[MaxIcons_Per_Call];
                     hIcons = VAP_Utilities.getIcons(filePath, iconIndex, MaxIcons_Per_Call,iconSize);
                 }
 
