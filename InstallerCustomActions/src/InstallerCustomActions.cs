@@ -74,7 +74,6 @@ namespace InstallerCustomActions
 
             string targetSite = Context.Parameters["targetsite"];
             string targetVDir = Context.Parameters["targetvdir"];
-            string startMenuFolder = Context.Parameters["startMenuFolder"];
             string programMenuFolder = Context.Parameters["programMenuFolder"];
             CreateStartMenu(targetDir, targetVDir, targetSite, programMenuFolder, savedState);
 
@@ -172,7 +171,7 @@ namespace InstallerCustomActions
         private void SetPermissions(string targetDir)
         {
             // Sets the access control on a directory.
-            DirectorySecurity dSecurity = Directory.GetAccessControl((string)targetDir);
+            DirectorySecurity dSecurity = Directory.GetAccessControl(targetDir);
 
             try
             {
@@ -182,7 +181,7 @@ namespace InstallerCustomActions
                         PropagationFlags.None, AccessControlType.Allow);
 
                 dSecurity.AddAccessRule(rule);
-                Directory.SetAccessControl((string)targetDir, dSecurity);
+                Directory.SetAccessControl(targetDir, dSecurity);
             }
             catch (Exception e) { }
 
@@ -194,7 +193,7 @@ namespace InstallerCustomActions
                         PropagationFlags.None, AccessControlType.Allow);
 
                 dSecurity.AddAccessRule(rule);
-                Directory.SetAccessControl((string)targetDir, dSecurity);
+                Directory.SetAccessControl(targetDir, dSecurity);
             }
             catch (Exception e) { }
 
@@ -265,11 +264,11 @@ namespace InstallerCustomActions
             try
             {
                 string adPath = String.Format( "IIS://{0}/ROOT/{1}", targetSite, targetVDir);
-                DirectoryEntry getObject = new DirectoryEntry(adPath);
+                DirectoryEntry vdirEntry = new DirectoryEntry(adPath);
 
-                getObject.Properties["AppPoolId"].Value = appPool;
-                getObject.Properties["DefaultDoc"].Value = "Default.aspx";
-                getObject.CommitChanges();
+                vdirEntry.Properties["AppPoolId"].Value = appPool;
+                vdirEntry.Properties["DefaultDoc"].Value = "Default.aspx";
+                vdirEntry.CommitChanges();
             }
             catch (Exception e) 
             { 
