@@ -45,8 +45,8 @@ namespace VAP_Portal
 
                 OleDbCommand oleDbCmd;
 
-                String[] roleNames = roles.Trim('"').Split(new String[] { "\",\"" }, StringSplitOptions.None);
-                if (Array.IndexOf(roleNames, "Administrators") >= 0 || Array.IndexOf(roleNames, "Domain Admins") >= 0)
+                String[] roleList = roles.Trim('"').Split(new String[] { "\",\"" }, StringSplitOptions.None);
+                if (Array.IndexOf(roleList, "Administrators") >= 0 || Array.IndexOf(roleList, "Domain Admins") >= 0)
                 {
                     ans_sql = new StringBuilder("select p.Prog_name,p.Name,p.Path,p.IconPath,p.ShortPath,p.Parent_id,p.Prog_type,p.Prog_id,h.Host_name,h.Port,h.Gateway")
                         .Append(" FROM programs p LEFT JOIN hosts h ON (p.Host_id=h.Host_id) WHERE p.ShowInTSWA=1");
@@ -54,7 +54,6 @@ namespace VAP_Portal
                 }
                 else
                 {
-                    String[] roleList = roles.Trim('"').Split(new String[] { "\",\"" }, StringSplitOptions.None);
                     StringBuilder rolePlaceholders = new StringBuilder();
                     for (int n = 0; n < roleList.Length; n++)
                         rolePlaceholders.Append(n == 0 ? "" : ",").Append("@role" + n);

@@ -57,9 +57,6 @@ namespace VAP_Portal
         {
             
             lblMesg.Text = "Launching remote app...";
-
-            String appFile = "c:\\windows\\system32\\notepad.exe"; 
-            String currentDir = appFile.Substring(0, appFile.LastIndexOf("\\"));
            }
     }
 }
